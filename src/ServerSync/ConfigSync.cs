@@ -115,4 +115,11 @@ internal class ConfigurationManagerAttributes
     /// otherwise.
     /// </summary>
     [UsedImplicitly] public bool? ReadOnly = false;
+
+    [UsedImplicitly] public bool? IsAdvanced;
+
+    /// <summary>
+    /// Draws the entry in the configuration manager in place of its default editor.
+    /// </summary>
+    [UsedImplicitly] public System.Action<ConfigEntryBase> CustomDrawer;
 }

@@ -130,4 +130,15 @@ namespace TeleportCarts
                 && sourceGeometryCaptured;
         }
     }
+
+    internal enum CartArrivalAction
+    {
+        WaitForCart,
+        Timeout,
+        CompleteDetached,
+        PlaceDetachedAndComplete,
+        CompleteAttached,
+        RetryAttach,
+        PlaceAttachedAndRetry
+    }
 }

@@ -18,4 +18,11 @@ namespace TeleportCarts
                 : hasNearbyFreeCart ? CartShortcutTarget.Nearby : CartShortcutTarget.None;
         }
     }
+
+    internal enum CartShortcutTarget
+    {
+        None,
+        Attached,
+        Nearby
+    }
 }

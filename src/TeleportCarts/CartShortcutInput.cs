@@ -294,7 +294,7 @@ namespace TeleportCarts
             {
                 ShowCenterMessage("$tcart_items_prevent");
                 TeleportCartsPlugin.LogDiagnostic(
-                    CartTransportDiagnostics.Event(player, CartTransitionKind.Portal, "hotkey-blocked-cargo", cart, itemStandIsPresent: false));
+                    CartTransportDiagnostics.Event(player, CartTransitionKind.Portal, "hotkey-blocked-cargo", cart, attached: false));
                 return;
             }
             if (CartTransport.IsWorldTeleportBlocked())
@@ -342,11 +342,11 @@ namespace TeleportCarts
             if (!CartTransport.IsPlacementSafe(cart, target, portal.transform.rotation, out var blockedReason))
             {
                 TeleportCartsPlugin.Log.LogWarning(
-                    CartTransportDiagnostics.Event(player, CartTransitionKind.Portal, "hotkey-blocked-placement", cart, itemStandIsPresent: false)
+                    CartTransportDiagnostics.Event(player, CartTransitionKind.Portal, "hotkey-blocked-placement", cart, attached: false)
                     + $" reason={blockedReason}");
                 ShowCenterMessage("$tcart_blocked_placement");
                 TeleportCartsPlugin.LogDiagnostic(
-                    CartTransportDiagnostics.Event(player, CartTransitionKind.Portal, "hotkey-blocked-placement", cart, itemStandIsPresent: false));
+                    CartTransportDiagnostics.Event(player, CartTransitionKind.Portal, "hotkey-blocked-placement", cart, attached: false));
                 return;
             }
             if (!CartTransport.IsCurrentShortcutTarget(player, cart, portal, null, CartTransitionKind.Portal))
@@ -450,11 +450,11 @@ namespace TeleportCarts
                 CartTransport.ClearDungeonTransition();
                 CartTransport.ClearExplicitTargetCart();
                 TeleportCartsPlugin.LogDiagnostic(
-                    CartTransportDiagnostics.Event(player, CartTransitionKind.Dungeon, "hotkey-interaction-rejected", cart, itemStandIsPresent: false));
+                    CartTransportDiagnostics.Event(player, CartTransitionKind.Dungeon, "hotkey-interaction-rejected", cart, attached: false));
                 return;
             }
             TeleportCartsPlugin.LogDiagnostic(
-                CartTransportDiagnostics.Event(player, CartTransitionKind.Dungeon, "hotkey-interaction-started", cart, itemStandIsPresent: false));
+                CartTransportDiagnostics.Event(player, CartTransitionKind.Dungeon, "hotkey-interaction-started", cart, attached: false));
         }
 
         /// <summary>
@@ -720,7 +720,7 @@ namespace TeleportCarts
         {
             if (TeleportCartsPlugin.DiagnosticsEnabled)
                 TeleportCartsPlugin.LogDiagnostic(
-                    CartTransportDiagnostics.Event(player, transition, $"hotkey-{outcome}", cart, itemStandIsPresent: false));
+                    CartTransportDiagnostics.Event(player, transition, $"hotkey-{outcome}", cart, attached: false));
         }
 
         private static void Arm(int frame, ShortcutContext context)

@@ -50,4 +50,16 @@ namespace TeleportCarts
             }
         }
     }
+
+    /// <summary>
+    /// Portal comes first, so a default value is Portal.
+    /// </summary>
+    public enum CartTransitionKind
+    {
+        Portal,
+        Dungeon,
+        Basement,
+        World,
+        CarryingPortal
+    }
 }

@@ -10,7 +10,6 @@
  */
 using System;
 using UnityEngine;
-using Branomex.Shared.Entities;
 
 namespace TeleportCarts;
 
@@ -957,7 +956,7 @@ internal static class CartTransport
             cart == null ? float.PositiveInfinity : Vector3.Distance(cart.transform.position, _pendingRecordLandingPosition));
         if (!liveAtRequestedLanding) cart = null;
         CartArrivalAction plannedAction = CartArrivalDecision.Plan(attached, _pendingCartAttempts,
-            _pendingCartPlaced, cart != null, transferConfirmed: false, MaximumPendingCartAttempts);
+            _pendingCartPlaced, cart != null, verifiedAttached: false, MaximumPendingCartAttempts);
 
         // No usable live cart: the wait is logged once, and the journey continues until a timeout
         // is reached.
@@ -1019,7 +1018,7 @@ internal static class CartTransport
         Vector3 observedCartPosition = cart.transform.position;
         bool cartAttached = attached && cart.IsAttached(player);
         CartArrivalAction action = CartArrivalDecision.Plan(attached, _pendingCartAttempts, _pendingCartPlaced, true, cartAttached, MaximumPendingCartAttempts);
-        if (action is CartArrivalAction.PlaceDetachedAndRetry or CartArrivalAction.PlaceAttachedAndRetry)
+        if (action is CartArrivalAction.PlaceDetachedAndComplete or CartArrivalAction.PlaceAttachedAndRetry)
         {
             if (attached)
             {

@@ -113,3 +113,11 @@ internal static class MountCartArrivalDecision
         return MountCartArrivalAction.Wait;
     }
 }
+
+internal enum MountCartArrivalAction
+{
+    Wait,
+    GiveUp,
+    PlaceRecord,
+    PlaceAndRehitch
+}

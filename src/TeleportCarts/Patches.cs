@@ -263,7 +263,7 @@ internal static class PlayerCartTeleportPatch
                 __state.Transition,
                 started ? "deferred-mount-cart" : "deferred-missing-zdo",
                 cart,
-                explicitTarget: true));
+                attached: true));
             CartTransport.ClearExplicitTargetCart();
             CartTransport.ClearDungeonTransition();
             return;
@@ -287,7 +287,7 @@ internal static class PlayerCartTeleportPatch
                 __state.Transition,
                 started ? "deferred" : "deferred-missing-zdo",
                 cart,
-                explicitTarget: true));
+                attached: true));
             CartTransport.ClearExplicitTargetCart();
             CartTransport.ClearDungeonTransition();
             return;
@@ -337,7 +337,7 @@ internal static class PlayerCartTeleportPatch
                 "target",
                 cart,
                 wasAttached,
-                targetPosition: cartPosition)
+                position: cartPosition)
             + " nativeTarget=" + CartTransportDiagnostics.Format(pos)
             + " finalPlayer=" + CartTransportDiagnostics.Format(__instance.transform.position) + " "
             + $"rotation={rot.eulerAngles} finalRotation={__instance.transform.rotation.eulerAngles} "
@@ -348,7 +348,7 @@ internal static class PlayerCartTeleportPatch
             placement.Success ? "placed" : "placement-failed",
             cart,
             false,
-            targetPosition: cartPosition));
+            position: cartPosition));
         CartTransport.ClearExplicitTargetCart();
         // The transported message depends on HasTeleported, not on placement.Success.
         if (CartTransport.HasTeleported(cart)
@@ -365,7 +365,7 @@ internal static class PlayerCartTeleportPatch
                 "completed",
                 cart,
                 wasAttached,
-                targetPosition: cartPosition)} "
+                position: cartPosition)} "
                 + $"target={CartTransportDiagnostics.Format(pos)} distant={distantTeleport}");
         CartTransport.ClearDungeonTransition();
     }
@@ -572,7 +572,7 @@ internal static class TeleportWorldHoverPatch
 /// <summary>
 /// Before Vagon.Update, a cart with no attach joint but a saved hitch flag is detached when
 /// CartHitchDecision treats the flag as stale. Only carts with a valid network view are checked.
-/// Ownership and the saved flag decide, and horseDetach is always false here.
+/// Ownership and the saved flag decide, and hasJoint is always false here.
 /// </summary>
 [HarmonyPatch(typeof(Vagon), nameof(Vagon.Update))]
 internal static class VagonStaleHitchPatch
@@ -589,7 +589,7 @@ internal static class VagonStaleHitchPatch
 
         if (!CartHitchDecision.ShouldClearStaleFlag(
                 view.IsOwner(),
-                horseDetach: false,
+                hasJoint: false,
                 CartTransport.SavedHitchFlag(__instance)))
             return;
 

@@ -370,6 +370,7 @@ namespace TeleportCarts
             Snapshot.ValueChanged -= ReadSnapshot;
             CartTransport.CancelPending();
             _harmony.UnpatchSelf();
+            if (!_uiFaulted) Config.Save();
         }
         private void BindConfiguration()
         {

@@ -57,4 +57,11 @@ namespace Branomex.Shared.Input
             return string.Equals(MainKeyName, other, StringComparison.OrdinalIgnoreCase);
         }
     }
+
+    internal enum ButtonQueryKind
+    {
+        Down,
+        Held,
+        Up
+    }
 }

@@ -6,6 +6,11 @@
  */
 namespace Branomex.Shared.Input
 {
+    /// <summary>
+    /// Gates shortcut input work. A new press may inspect bindings only while
+    /// its context is present; consumption and a pending release frame bypass
+    /// the context check.
+    /// </summary>
     internal static class ShortcutInputWorkGate
     {
         /// <summary>

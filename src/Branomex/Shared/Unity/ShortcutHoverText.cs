@@ -44,9 +44,9 @@ namespace Branomex.Shared.Unity
             }
 
             var displayName = ZInput.KeyCodeToDisplayName(keyCode);
-            // A result starting with "$KeyCode " counts as unresolved, so the KeyCode enum name is
-            // shown instead.
-            return displayName.StartsWith("$KeyCode ", StringComparison.Ordinal)
+            // A missing result, or one starting with "$KeyCode ", counts as unresolved, so the KeyCode
+            // enum name is shown instead.
+            return displayName == null || displayName.StartsWith("$KeyCode ", StringComparison.Ordinal)
                 ? keyName
                 : displayName;
         }

@@ -1142,7 +1142,7 @@ namespace Branomex.Shared.YamlEditor
             // Reads the pointer from Input instead of the current event, so hover works during
             // Layout and Repaint alike; Input's y runs upward and is flipped before converting
             // into GUI space.
-            Vector3 mouse = Input.mousePosition;
+            Vector3 mouse = UnityEngine.Input.mousePosition;
             Vector2 point = GUIUtility.ScreenToGUIPoint(new Vector2(mouse.x, Screen.height - mouse.y));
             return rect.Contains(point);
         }
