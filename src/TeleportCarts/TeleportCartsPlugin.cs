@@ -369,7 +369,7 @@ namespace TeleportCarts
             if (_yamlEditorHost != null) Destroy(_yamlEditorHost);
             Snapshot.ValueChanged -= ReadSnapshot;
             CartTransport.CancelPending();
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(ModGuid);
             if (!_uiFaulted) Config.Save();
         }
         private void BindConfiguration()

@@ -1,0 +1,45 @@
+/*
+ * Stand-in for the mod loader's plug-in attributes: BepInPlugin (GUID, name, version) names a
+ * plug-in class; BepInDependency declares another plug-in it loads after (hard or soft).
+ */
+using System;
+
+namespace BepInEx;
+
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+public class BepInPlugin : Attribute
+{
+    public BepInPlugin(string GUID, string Name, string Version)
+    {
+        this.GUID = GUID;
+        this.Name = Name;
+        this.Version = System.Version.Parse(Version);
+    }
+
+    public string GUID { get; }
+
+    public string Name { get; }
+
+    public Version Version { get; }
+}
+
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+public class BepInDependency : Attribute
+{
+    [Flags]
+    public enum DependencyFlags
+    {
+        HardDependency = 1,
+        SoftDependency = 2
+    }
+
+    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+    {
+        this.DependencyGUID = DependencyGUID;
+        this.Flags = Flags;
+    }
+
+    public string DependencyGUID { get; }
+
+    public DependencyFlags Flags { get; }
+}
