@@ -95,8 +95,6 @@ public static class Debug
 
     public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
 
-    public static void LogError(object message) => Console.WriteLine("Error: " + message);
-
     public static void LogException(Exception exception) => Console.WriteLine(exception);
 }
 
@@ -141,21 +139,11 @@ public static class PlayerPrefs
 
     public static void SetInt(string key, int value) => s_values[key] = value;
 
-    public static float GetFloat(string key, float defaultValue = 0f) => s_values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
-
-    public static void SetFloat(string key, float value) => s_values[key] = value;
-
-    public static string GetString(string key, string defaultValue = "") => s_values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
-
-    public static void SetString(string key, string value) => s_values[key] = value;
-
     public static bool HasKey(string key) => s_values.ContainsKey(key);
 
     public static void DeleteKey(string key) => s_values.Remove(key);
 
     public static void DeleteAll() => s_values.Clear();
-
-    public static void Save() { }
 }
 
 public enum KeyCode

@@ -63,8 +63,6 @@ public class Object
         obj.DestroySelf();
     }
 
-    public static void DestroyImmediate(Object obj) => Destroy(obj);
-
     public static void DontDestroyOnLoad(Object target) { }
 
     internal virtual void DestroySelf() => m_destroyed = true;
@@ -97,8 +95,6 @@ public class GameObject : Object
 
     public int layer { get; set; }
 
-    public bool activeSelf => _activeSelf;
-
     public bool activeInHierarchy =>
         !m_destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -126,14 +122,6 @@ public class GameObject : Object
         foreach (Component c in m_components)
             if (type.IsInstanceOfType(c)) return c;
         return null;
-    }
-
-    public T[] GetComponents<T>()
-    {
-        var result = new List<T>();
-        foreach (Component c in m_components)
-            if (c is T t) result.Add(t);
-        return result.ToArray();
     }
 
     public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -207,8 +195,6 @@ public class Component : Object
 
     public Component GetComponent(Type type) => _gameObject.GetComponent(type);
 
-    public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
-
     public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
 
     public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
@@ -233,8 +219,6 @@ public class Component : Object
 public class Behaviour : Component
 {
     public bool enabled { get; set; } = true;
-
-    public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
 }
 
 public class MonoBehaviour : Behaviour

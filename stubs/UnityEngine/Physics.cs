@@ -24,8 +24,6 @@ public class Collider : Component
 
     public bool isTrigger { get; set; }
 
-    public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
-
     /// <summary>World-space axis-aligned bounds.</summary>
     public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
@@ -143,80 +141,23 @@ public struct RaycastHit
     public float distance { get; set; }
 
     public Collider collider { get; set; }
-
-    public Transform transform => collider != null ? collider.transform : null;
-
-    public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
 }
 
+/// <summary>Holds its velocities; nothing is simulated.</summary>
 public class Rigidbody : Component
 {
-    public Vector3 position
-    {
-        get => transform.position;
-        set => transform.position = value;
-    }
-
-    public Quaternion rotation
-    {
-        get => transform.rotation;
-        set => transform.rotation = value;
-    }
-
     public Vector3 linearVelocity { get; set; }
 
-    public Vector3 velocity
-    {
-        get => linearVelocity;
-        set => linearVelocity = value;
-    }
-
     public Vector3 angularVelocity { get; set; }
-
-    public float mass { get; set; } = 1f;
-
-    public bool isKinematic { get; set; }
-
-    public bool useGravity { get; set; } = true;
-
-    private bool _sleeping;
-
-    public void MovePosition(Vector3 position) => this.position = position;
-
-    public void MoveRotation(Quaternion rot) => rotation = rot;
-
-    public void WakeUp() => _sleeping = false;
-
-    public void Sleep() => _sleeping = true;
-
-    public bool IsSleeping() => _sleeping;
 }
 
 public struct SoftJointLimit
 {
     public float limit { get; set; }
-
-    public float bounciness { get; set; }
-
-    public float contactDistance { get; set; }
 }
 
 public struct SoftJointLimitSpring
 {
-    public float spring { get; set; }
-
-    public float damper { get; set; }
-}
-
-public struct JointDrive
-{
-    public float positionSpring { get; set; }
-
-    public float positionDamper { get; set; }
-
-    public float maximumForce { get; set; }
-
-    public bool useAcceleration { get; set; }
 }
 
 public enum ConfigurableJointMotion
@@ -303,16 +244,6 @@ public class ConfigurableJoint : Joint
 
     public SoftJointLimitSpring linearLimitSpring { get; set; }
 
-    public JointDrive xDrive { get; set; }
-
-    public JointDrive yDrive { get; set; }
-
-    public JointDrive zDrive { get; set; }
-
-    public JointDrive angularXDrive { get; set; }
-
-    public JointDrive angularYZDrive { get; set; }
-
     public JointProjectionMode projectionMode { get; set; }
 
     public float projectionDistance { get; set; } = 0.1f;
@@ -353,19 +284,11 @@ public struct LayerMask
 
 public static class Physics
 {
-    public const int IgnoreRaycastLayer = 4;
     public const int DefaultRaycastLayers = -5;
-    public const int AllLayers = -1;
 
     private static GameObject s_ground;
 
-    public static bool queriesHitTriggers { get; set; } = true;
-
-    internal static void Reset()
-    {
-        s_ground = null;
-        queriesHitTriggers = true;
-    }
+    internal static void Reset() => s_ground = null;
 
     /// <summary>Transforms are read directly by the queries, so there is nothing to sync.</summary>
     public static void SyncTransforms() { }
@@ -377,7 +300,8 @@ public static class Physics
             s_ground = new GameObject("Ground");
             s_ground.AddComponent<TerrainCollider>();
         }
-        bool triggers = query == QueryTriggerInteraction.Collide || query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+        // UseGlobal follows the engine's default setting, which hits triggers.
+        bool triggers = query != QueryTriggerInteraction.Ignore;
         foreach (GameObject go in new List<GameObject>(EngineLoop.Objects))
         {
             if (!go.activeInHierarchy) continue;
@@ -386,10 +310,6 @@ public static class Physics
                     yield return collider;
         }
     }
-
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-        int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
     /// <summary>Nearest hit along the ray; a ray starting inside a collider does not hit it.</summary>
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
@@ -411,7 +331,7 @@ public static class Physics
     }
 
     public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation,
-        int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
     {
         var result = new List<Collider>();
         foreach (Collider collider in Colliders(queryTriggerInteraction))

@@ -23,12 +23,6 @@ public class Transform : Component
         set => SetParent(value, true);
     }
 
-    public Transform root => _parent == null ? this : _parent.root;
-
-    public int childCount => m_children.Count;
-
-    public Transform GetChild(int index) => m_children[index];
-
     public void SetParent(Transform p) => SetParent(p, true);
 
     public void SetParent(Transform p, bool worldPositionStays)
@@ -55,18 +49,6 @@ public class Transform : Component
     {
         get => _parent == null ? localRotation : _parent.rotation * localRotation;
         set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
-    }
-
-    public Vector3 eulerAngles
-    {
-        get => rotation.eulerAngles;
-        set => rotation = Quaternion.Euler(value);
-    }
-
-    public Vector3 localEulerAngles
-    {
-        get => localRotation.eulerAngles;
-        set => localRotation = Quaternion.Euler(value);
     }
 
     public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
@@ -99,10 +81,6 @@ public class Transform : Component
         Vector3 scaled = Quaternion.Inverse(localRotation) * (inParent - localPosition);
         return new Vector3(Div(scaled.x, localScale.x), Div(scaled.y, localScale.y), Div(scaled.z, localScale.z));
     }
-
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
     private static float Div(float value, float scale) => scale == 0f ? 0f : value / scale;
 }
