@@ -14,9 +14,6 @@ public class Localization
 
     public static Localization instance => s_instance ??= new Localization();
 
-    /// <summary>The selected language; the stand-in only has English.</summary>
-    public string GetSelectedLanguage() => "English";
-
     /// <summary>Adds or replaces a word; the key is given without the leading '$'.</summary>
     public void AddWord(string key, string value) => m_translations[key] = value;
 

@@ -23,8 +23,6 @@ public struct ZDOID : IEquatable<ZDOID>
 
     public uint ID { get; }
 
-    public bool IsNone() => UserID == 0L && ID == 0U;
-
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
 
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
@@ -69,8 +67,6 @@ public class ZDO
     /// <summary>The peer uid that owns this record (the host may give it to another peer).</summary>
     public void SetOwner(long uid) => m_owner = uid;
 
-    public long GetOwner() => m_owner;
-
     /// <summary>True when the local session owns the record.</summary>
     public bool IsOwner() => ZDOMan.instance != null && m_owner == ZDOMan.instance.GetSessionID();
 
@@ -108,8 +104,6 @@ public class ZDOMan
     }
 
     public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
-
-    public void DestroyZDO(ZDO zdo) => m_objectsByID.Remove(zdo.m_uid);
 
     /// <summary>A hash of a value name that is the same on every run (string.GetHashCode is not).</summary>
     public static int StableHash(string name)

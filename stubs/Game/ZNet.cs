@@ -5,7 +5,9 @@
  * ZRpc objects are joined with ZRpc.Connect(a, b); Invoke on one queues the call for the other, and
  * ZRpc.DeliverAll (called by ZNet.Update every frame, tests may call it too) runs the handlers
  * registered under that name on the receiving side, with the receiving ZRpc as first argument.
- * ZNet.Awake also creates ZDOMan.instance for the session m_sessionID.
+ * ZNet.Awake also creates ZDOMan.instance for the session m_sessionID (1: Awake runs on
+ * AddComponent, before the host can change it; a host wanting another uid then calls
+ * `new ZDOMan(uid)` itself and sets m_sessionID to match).
  */
 using System;
 using System.Collections.Generic;

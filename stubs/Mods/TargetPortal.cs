@@ -8,42 +8,41 @@
  */
 using UnityEngine;
 
-namespace TargetPortal
+namespace TargetPortal;
+
+public static class Map
 {
-    public static class Map
+    /// <summary>True while the picker is open.</summary>
+    public static bool Teleporting;
+
+    private static Player s_player;
+
+    public static class OpenMapOnPortalEnter
     {
-        /// <summary>True while the picker is open.</summary>
-        public static bool Teleporting;
-
-        private static Player s_player;
-
-        public static class OpenMapOnPortalEnter
+        public static bool Prefix(TeleportWorldTrigger __instance, Collider collider)
         {
-            public static bool Prefix(TeleportWorldTrigger __instance, Collider collider)
-            {
-                Player player = collider.GetComponent<Player>();
-                if (player == null || player != Player.m_localPlayer) return true;
-                s_player = player;
-                Teleporting = true;
-                return false;
-            }
+            Player player = collider.GetComponent<Player>();
+            if (player == null || player != Player.m_localPlayer) return true;
+            s_player = player;
+            Teleporting = true;
+            return false;
         }
+    }
 
-        /// <summary>The host picks a destination portal: the player goes there and the picker closes.</summary>
-        public static void PickTarget(TeleportWorld target)
+    /// <summary>The host picks a destination portal: the player goes there and the picker closes.</summary>
+    public static void PickTarget(TeleportWorld target)
+    {
+        if (Teleporting && s_player != null)
         {
-            if (Teleporting && s_player != null)
-            {
-                Transform exit = target.transform;
-                s_player.TeleportTo(exit.position + exit.forward * target.m_exitDistance, exit.rotation, true);
-            }
-            Close();
+            Transform exit = target.transform;
+            s_player.TeleportTo(exit.position + exit.forward * target.m_exitDistance, exit.rotation, true);
         }
+        Close();
+    }
 
-        public static void Close()
-        {
-            Teleporting = false;
-            s_player = null;
-        }
+    public static void Close()
+    {
+        Teleporting = false;
+        s_player = null;
     }
 }

@@ -9,25 +9,24 @@
 using System.Collections.Generic;
 using BepInEx;
 
-namespace TeleportCreatures
+namespace TeleportCreatures;
+
+[BepInPlugin("branomex.TeleportCreatures", "TeleportCreatures", "1.0.0")]
+public class TeleportCreaturesPlugin : BaseUnityPlugin
 {
-    [BepInPlugin("branomex.TeleportCreatures", "TeleportCreatures", "1.0.0")]
-    public class TeleportCreaturesPlugin : BaseUnityPlugin
+    internal static TeleportCreaturesPlugin s_instance;
+
+    /// <summary>Creatures (by record id) that are travelling right now.</summary>
+    public readonly HashSet<ZDOID> m_inTransport = new HashSet<ZDOID>();
+
+    public void Awake() => s_instance = this;
+}
+
+public static class TeleportCreaturesApi
+{
+    public static bool IsCreatureInTransport(ZDOID creatureId)
     {
-        internal static TeleportCreaturesPlugin s_instance;
-
-        /// <summary>Creatures (by record id) that are travelling right now.</summary>
-        public readonly HashSet<ZDOID> m_inTransport = new HashSet<ZDOID>();
-
-        public void Awake() => s_instance = this;
-    }
-
-    public static class TeleportCreaturesApi
-    {
-        public static bool IsCreatureInTransport(ZDOID creatureId)
-        {
-            TeleportCreaturesPlugin plugin = TeleportCreaturesPlugin.s_instance;
-            return plugin != null && plugin.m_inTransport.Contains(creatureId);
-        }
+        TeleportCreaturesPlugin plugin = TeleportCreaturesPlugin.s_instance;
+        return plugin != null && plugin.m_inTransport.Contains(creatureId);
     }
 }

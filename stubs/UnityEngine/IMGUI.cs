@@ -1,10 +1,14 @@
 /*
  * Stand-in for the engine's immediate-mode GUI: GUI, GUILayout, GUIUtility, GUILayoutUtility,
  * Event, styles, skin, contents, textures and fonts. Nothing is drawn: controls return their
- * input or a neutral value (buttons are not clicked, text areas return the text passed, windows
- * return their rectangle after calling the window function once), so OnGUI code runs. Text is
- * measured as monospace: each character half the font size wide (13 when unset), one line per
- * row. Event.current is set by EngineLoop during OnGUI (a Layout pass, then a Repaint pass).
+ * input or a neutral value (text areas return the text passed, windows return their rectangle
+ * after calling the window function once), so OnGUI code runs. A button returns true only
+ * when the host clicked its label with GUI.Click: the next button drawn with that label takes
+ * the click. Text is measured as monospace: each character half the font size wide (13 when
+ * unset), one line per row. Event.current is set by EngineLoop during OnGUI (a Layout pass
+ * before each event: the events the host queued with EngineLoop.QueueGUIEvent, then Repaint).
+ * A text area named with SetNextControlName takes keyboard focus after GUI.FocusControl(name);
+ * while focused, its TextEditor state object (GUIUtility.GetStateObject) holds its text.
  */
 using System;
 using System.Collections.Generic;
@@ -354,6 +358,7 @@ public static class GUI
     private static string s_nextControlName;
     private static string s_focusRequest;
     private static readonly Dictionary<int, string> s_controlNames = new Dictionary<int, string>();
+    private static readonly List<string> s_clicks = new List<string>();
 
     public static GUISkin skin { get; set; } = new GUISkin();
 
@@ -372,6 +377,7 @@ public static class GUI
         s_nextControlName = null;
         s_focusRequest = null;
         s_controlNames.Clear();
+        s_clicks.Clear();
         GUIUtility.Reset();
     }
 
@@ -379,7 +385,13 @@ public static class GUI
 
     public static void DrawTexture(Rect position, Texture image) { }
 
-    public static bool Button(Rect position, string text, GUIStyle style) => false;
+    /// <summary>Host: the next Button drawn with this label takes the click and returns true once
+    /// (false when it is drawn while GUI.enabled is false, as a disabled button ignores a click).</summary>
+    public static void Click(string label) => s_clicks.Add(label);
+
+    internal static bool Clicked(string label) => s_clicks.Remove(label) && enabled;
+
+    public static bool Button(Rect position, string text, GUIStyle style) => Clicked(text);
 
     /// <summary>Takes a keyboard control id; when it holds keyboard focus, its TextEditor state
     /// object carries the text. Returns the text passed (no typing happens here).</summary>
@@ -445,7 +457,7 @@ public static class GUILayout
 
     public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
 
-    public static bool Button(string text, params GUILayoutOption[] options) => false;
+    public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
 
     public static void FlexibleSpace() { }
 
