@@ -115,7 +115,8 @@ internal sealed class ConfigSync
     private void Tick()
     {
         ZNet net = ZNet.instance;
-        if (net != _net)
+        // By reference: a destroyed ZNet compares equal to null, and its going away must be seen.
+        if (!ReferenceEquals(net, _net))
         {
             foreach (ZRpc rpc in _registered) rpc.Unregister(RpcName);
             _registered.Clear();

@@ -4,11 +4,12 @@
  * input or a neutral value (text areas return the text passed, windows return their rectangle
  * after calling the window function once), so OnGUI code runs. A button returns true only
  * when the host clicked its label with GUI.Click: the next button drawn with that label takes
- * the click. Text is measured as monospace: each character half the font size wide (13 when
- * unset), one line per row. Event.current is set by EngineLoop during OnGUI (a Layout pass
- * before each event: the events the host queued with EngineLoop.QueueGUIEvent, then Repaint).
- * A text area named with SetNextControlName takes keyboard focus after GUI.FocusControl(name);
- * while focused, its TextEditor state object (GUIUtility.GetStateObject) holds its text.
+ * the click; likewise GUI.Slide moves the next slider drawn. Text is measured as monospace:
+ * each character half the font size wide (13 when unset), one line per row. Event.current is
+ * set by EngineLoop during OnGUI (a Layout pass before each event: the events the host queued
+ * with EngineLoop.QueueGUIEvent, then Repaint). A text area named with SetNextControlName takes
+ * keyboard focus after GUI.FocusControl(name); while focused, its TextEditor state object
+ * (GUIUtility.GetStateObject) holds its text.
  */
 using System;
 using System.Collections.Generic;
@@ -359,6 +360,7 @@ public static class GUI
     private static string s_focusRequest;
     private static readonly Dictionary<int, string> s_controlNames = new Dictionary<int, string>();
     private static readonly List<string> s_clicks = new List<string>();
+    private static float? s_slide;
 
     public static GUISkin skin { get; set; } = new GUISkin();
 
@@ -378,6 +380,7 @@ public static class GUI
         s_focusRequest = null;
         s_controlNames.Clear();
         s_clicks.Clear();
+        s_slide = null;
         GUIUtility.Reset();
     }
 
@@ -421,7 +424,16 @@ public static class GUI
         return text;
     }
 
-    public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
+    /// <summary>Host: the next HorizontalSlider drawn returns this value once (kept in its range).</summary>
+    public static void Slide(float value) => s_slide = value;
+
+    public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
+    {
+        if (s_slide == null) return value;
+        value = Math.Clamp(s_slide.Value, leftValue, rightValue);
+        s_slide = null;
+        return value;
+    }
 
     public static void SetNextControlName(string name) => s_nextControlName = name;
 

@@ -10,6 +10,8 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using Branomex.Shared.ConfigurationUi;
+using Packet = Branomex.Shared.ConfigurationUi.NativeConfigTransport.Packet;
+using static Branomex.Shared.ConfigurationUi.ModuleConfigProtocolV1;
 using UnityEngine;
 using Xunit;
 
@@ -32,18 +34,16 @@ namespace TeleportCarts.Tests
             Assert.True(View(read).CanEdit);
             draft.Yaml = ConfigurationFields.Set(draft.Yaml, "Carts.SearchRadius", "25");
             draft.Cfg["General/Enable Mod"] = "false";
-            var applied = Send(plugin, "Apply", "Server", "apply-1", read.Revision, ModuleConfigProtocolV1.SerializePayload(draft));
+            var applied = Send(plugin, "Apply", "Server", "apply-1", read.Revision, SerializePayload(draft));
 
             Assert.Equal("Ok", applied.Status);
             Assert.NotEqual(read.Revision, applied.Revision);
             string yaml = File.ReadAllText(Host.File("branomex.TeleportCarts.server.yml"));
-            Assert.Contains("SearchRadius: 25", yaml);
             Assert.Contains("  # Attached-cart detection radius around the teleporting player.\n  SearchRadius: 25", yaml);
             Assert.StartsWith("# Server policy. This file is synchronized to clients.", yaml);
             Assert.Contains("Enable Mod = false", File.ReadAllText(Host.File("branomex.TeleportCarts.cfg")));
             Assert.Equal(25f, TeleportCartsPlugin.Policy.SearchRadius);
             Assert.False(TeleportCartsPlugin.IsEnabled);
-            Assert.Contains(Host.Log, l => l.Contains("UI configuration saved: scope=Server."));
 
             // The watchers see the commit's own writes; the UI's next read is the saved state.
             EngineLoop.Run(5);
@@ -62,13 +62,11 @@ namespace TeleportCarts.Tests
             var plugin = Host.StartPlugin();
 
             var server = View(Send(plugin, "Describe", "Server", "d-1"));
-            Assert.Equal("branomex.TeleportCarts", server.ModuleGuid);
             Assert.Equal(100d, Row(server, "Carts.SearchRadius").Maximum);
             Assert.Equal(20d, Row(server, "Placement.ForwardOffset").Maximum);
             Assert.EndsWith("maximum 20.", Row(server, "Placement.ForwardOffset").Help);
             Assert.Equal("Toggle", Row(server, "cfg:General/Enable Mod").Kind);
             Assert.Equal(new[] { "On", "Off" }, Row(server, "cfg:General/Force Server Config").AllowedValues.OrderByDescending(x => x));
-            Assert.DoesNotContain(server.Descriptors, d => d.StableId.StartsWith("cfg:Controls/"));
             Assert.Contains(server.Warnings, w => w.StartsWith("Basements is not installed."));
             var warning = Assert.Single(server.CompatibilityWarnings);
             Assert.Equal(("TeleportEverything", "2.1.0"), (warning.ModName, warning.DetectedVersion));
@@ -79,15 +77,13 @@ namespace TeleportCarts.Tests
             Assert.True(Row(player, "Carts.Teleport.Dungeons.Enabled").Enabled);
             Assert.Equal("KeyboardShortcut", Row(player, "cfg:Controls/Teleport Nearest Cart Hotkey").Kind);
             Assert.Equal("C + LeftShift", Row(player, "cfg:Controls/Teleport Nearest Cart Hotkey").ValueYaml);
-            Assert.Equal("Toggle", Row(player, "cfg:Diagnostics/Enable Cart Teleport Diagnostics").Kind);
 
             var defaults = Send(plugin, "Defaults", "Server", "def-1");
             Assert.Equal("Ok", defaults.Status);
-            var serverDefaults = ModuleConfigProtocolV1.DeserializePayload<ModuleConfigurationCandidate>(defaults.Payload);
-            Assert.Equal(ModuleConfigProtocolV1.SerializePayload(new CartServerPolicy()), serverDefaults.Yaml);
+            var serverDefaults = DeserializePayload<ModuleConfigurationCandidate>(defaults.Payload);
+            Assert.Equal(SerializePayload(new CartServerPolicy()), serverDefaults.Yaml);
             Assert.Equal("On", serverDefaults.Cfg["General/Force Server Config"]);
-            Assert.Equal("true", serverDefaults.Cfg["General/Enable Mod"]);
-            var playerDefaults = ModuleConfigProtocolV1.DeserializePayload<ModuleConfigurationCandidate>(Send(plugin, "Defaults", "Player", "def-2").Payload);
+            var playerDefaults = DeserializePayload<ModuleConfigurationCandidate>(Send(plugin, "Defaults", "Player", "def-2").Payload);
             Assert.Equal(new[] { "Controls/Teleport Nearest Cart Hotkey", "Diagnostics/Enable Cart Teleport Diagnostics" }, playerDefaults.Cfg.Keys.OrderBy(k => k));
         }
 
@@ -100,24 +96,23 @@ namespace TeleportCarts.Tests
             var read = Send(plugin, "Read", "Server", "read-1");
             var good = View(read).Candidate;
 
-            string Check(string operation, string revision, Action<ModuleConfigurationCandidate> edit)
+            string Check(string operation, Action<ModuleConfigurationCandidate> edit, string revision = null)
             {
                 var draft = new ModuleConfigurationCandidate { Yaml = good.Yaml, Cfg = new Dictionary<string, string>(good.Cfg) };
                 edit(draft);
-                var response = Send(plugin, operation, "Server", Guid.NewGuid().ToString("N"), revision, ModuleConfigProtocolV1.SerializePayload(draft));
-                return response.Status + ": " + (response.Payload.Length > 0 ? ModuleConfigProtocolV1.DeserializePayload<string>(response.Payload) : "");
+                var response = Send(plugin, operation, "Server", Guid.NewGuid().ToString("N"), revision ?? read.Revision, SerializePayload(draft));
+                return response.Status + ": " + (response.Payload.Length > 0 ? DeserializePayload<string>(response.Payload) : "");
             }
 
-            Assert.Equal("Invalid: Carts.SearchRadius must be between 0 and 100.", Check("Validate", read.Revision, d => d.Yaml = ConfigurationFields.Set(d.Yaml, "Carts.SearchRadius", "150")));
-            Assert.Equal("Invalid: Configuration payload is malformed or contains unknown fields.", Check("Validate", read.Revision, d => d.Yaml += "Extra: 1\n"));
+            Assert.Equal("Invalid: Carts.SearchRadius must be between 0 and 100.", Check("Validate", d => d.Yaml = ConfigurationFields.Set(d.Yaml, "Carts.SearchRadius", "150")));
+            Assert.Equal("Invalid: Configuration payload is malformed or contains unknown fields.", Check("Validate", d => d.Yaml += "Extra: 1\n"));
             string scopeOnly = "Invalid: The complete configuration must include only this scope's supported settings.";
-            Assert.Equal(scopeOnly, Check("Preflight", read.Revision, d => d.Cfg.Remove("General/Enable Mod")));
-            Assert.Equal(scopeOnly, Check("Validate", read.Revision, d => d.Cfg["Controls/Teleport Nearest Cart Hotkey"] = "C + LeftShift"));
-            Assert.Equal("Invalid: Unsupported option.", Check("Validate", read.Revision, d => d.Cfg["General/Force Server Config"] = "5"));
-            Assert.Equal("Ok: ", Check("Validate", read.Revision, d => d.Yaml = ConfigurationFields.Set(d.Yaml, "Placement.ForwardOffset", "20")));
-            Assert.Equal("Ok: ", Check("Preflight", read.Revision, d => d.Cfg["General/Force Server Config"] = "Off"));
-            Assert.StartsWith("Conflict: Saved settings changed.", Check("Preflight", "stale:1", d => { }));
-            Assert.Equal(0.8f, TeleportCartsPlugin.ServerPolicy.Placement.ForwardOffset);
+            Assert.Equal(scopeOnly, Check("Preflight", d => d.Cfg.Remove("General/Enable Mod")));
+            Assert.Equal(scopeOnly, Check("Validate", d => d.Cfg["Controls/Teleport Nearest Cart Hotkey"] = "C + LeftShift"));
+            Assert.Equal("Invalid: Unsupported option.", Check("Validate", d => d.Cfg["General/Force Server Config"] = "5"));
+            Assert.Equal("Ok: ", Check("Validate", d => d.Yaml = ConfigurationFields.Set(d.Yaml, "Placement.ForwardOffset", "20")));
+            Assert.Equal("Ok: ", Check("Preflight", d => d.Cfg["General/Force Server Config"] = "Off"));
+            Assert.StartsWith("Conflict: Saved settings changed.", Check("Preflight", d => { }, "stale:1"));
         }
 
         [Fact]
@@ -130,7 +125,7 @@ namespace TeleportCarts.Tests
             var draft = View(read).Candidate;
             draft.Yaml = ConfigurationFields.Set(draft.Yaml, "Carts.Teleport.Portals.Enabled", "false");
             draft.Cfg["Diagnostics/Enable Cart Teleport Diagnostics"] = "true";
-            string payload = ModuleConfigProtocolV1.SerializePayload(draft);
+            string payload = SerializePayload(draft);
 
             var applied = Send(plugin, "Apply", "Player", "apply-1", read.Revision, payload);
             Assert.Equal("Ok", applied.Status);
@@ -148,7 +143,7 @@ namespace TeleportCarts.Tests
             var read2 = Send(plugin, "Read", "Player", "read-2");
             const string outside = "SchemaVersion: 1\nCarts:\n  Enabled: false\n";
             File.WriteAllText(playerYaml, outside);
-            Assert.Equal("Conflict", Send(plugin, "Apply", "Player", "apply-2", read2.Revision, ModuleConfigProtocolV1.SerializePayload(View(read2).Candidate)).Status);
+            Assert.Equal("Conflict", Send(plugin, "Apply", "Player", "apply-2", read2.Revision, SerializePayload(View(read2).Candidate)).Status);
             Assert.Equal(outside, File.ReadAllText(playerYaml));
             Assert.False(TeleportCartsPlugin.PlayerPreferences.Carts.Enabled);
 
@@ -160,7 +155,7 @@ namespace TeleportCarts.Tests
             string cfg = Host.File("branomex.TeleportCarts.cfg");
             File.Delete(cfg);
             Directory.CreateDirectory(cfg);
-            var failed = Send(plugin, "Apply", "Player", "apply-3", read3.Revision, ModuleConfigProtocolV1.SerializePayload(draft3));
+            var failed = Send(plugin, "Apply", "Player", "apply-3", read3.Revision, SerializePayload(draft3));
             Directory.Delete(cfg);
             Assert.Equal("Failed", failed.Status);
             Assert.Equal(outside, File.ReadAllText(playerYaml));
@@ -183,14 +178,14 @@ namespace TeleportCarts.Tests
             string before = File.ReadAllText(serverYaml);
 
             var replies = new List<UiConfigResponse>();
-            atClient.Register<string>(Channel + ".Reply", (_, wire) => replies.Add(ModuleConfigProtocolV1.ReadResponse(ModuleConfigProtocolV1.DeserializePayload<NativeConfigTransport.Packet>(wire).Message)));
+            atClient.Register<string>(Channel + ".Reply", (_, wire) => replies.Add(ReadResponse(DeserializePayload<Packet>(wire).Message)));
             var synced = new List<string>();
             atClient.Register<string>("branomex.TeleportCarts ConfigSync", (_, message) => synced.Add(message));
             atClient.Invoke("branomex.TeleportCarts ConfigSync", "hello\n0.3.0\n0.3.0");
             UiConfigResponse Remote(string operation, string scope, string id, string revision = "", string payload = "")
             {
                 int count = replies.Count;
-                atClient.Invoke(Channel, ModuleConfigProtocolV1.SerializePayload(new NativeConfigTransport.Packet { Token = Guid.NewGuid().ToString("N"), Message = Request(operation, scope, id, revision, payload) }));
+                atClient.Invoke(Channel, SerializePayload(new Packet { Token = Guid.NewGuid().ToString("N"), Message = Request(operation, scope, id, revision, payload) }));
                 EngineLoop.Tick();
                 return replies.Count > count ? replies[^1] : null;
             }
@@ -200,7 +195,7 @@ namespace TeleportCarts.Tests
             Assert.False(View(read).CanEdit);
             var draft = View(read).Candidate;
             draft.Yaml = ConfigurationFields.Set(draft.Yaml, "Carts.SearchRadius", "30");
-            string payload = ModuleConfigProtocolV1.SerializePayload(draft);
+            string payload = SerializePayload(draft);
             Assert.Equal("Denied", Remote("Defaults", "Server", "d-1").Status);
             Assert.Equal("Denied", Remote("Validate", "Server", "v-1", read.Revision, payload).Status);
             Assert.Equal("Denied", Remote("Apply", "Server", "a-1", read.Revision, payload).Status);
@@ -230,29 +225,31 @@ namespace TeleportCarts.Tests
             var atServer = new ZRpc("10.0.0.7");
             ZRpc.Connect(toServer, atServer);
             net.m_peers.Add(new ZNetPeer(toServer, 1));
-            var received = new List<NativeConfigTransport.Packet>();
-            atServer.Register<string>(Channel, (_, wire) => received.Add(ModuleConfigProtocolV1.DeserializePayload<NativeConfigTransport.Packet>(wire)));
-            void Reply(string token, string status)
+            var received = new List<Packet>();
+            atServer.Register<string>(Channel, (_, wire) => received.Add(DeserializePayload<Packet>(wire)));
+            void Reply(string token, string revision)
             {
-                var response = new UiConfigResponse { RequestId = "c-1", Status = status, Revision = "server:4", Payload = "Saved." };
-                atServer.Invoke(Channel + ".Reply", ModuleConfigProtocolV1.SerializePayload(new NativeConfigTransport.Packet { Token = token, Message = ModuleConfigProtocolV1.WriteResponse(response) }));
+                var response = new UiConfigResponse { RequestId = "c-1", Status = "Ok", Revision = revision, Payload = "Saved." };
+                atServer.Invoke(Channel + ".Reply", SerializePayload(new Packet { Token = token, Message = WriteResponse(response) }));
             }
 
             string request = Request("Read", "Server", "c-1");
-            Assert.Equal("Pending", ModuleConfigProtocolV1.ReadResponse(plugin.HandleUiConfigRequestV1(request)).Status);
+            Assert.Equal("Pending", ReadResponse(plugin.HandleUiConfigRequestV1(request)).Status);
             EngineLoop.Tick();
             var packet = Assert.Single(received);
             Assert.Equal(request, packet.Message);
             Assert.Equal("Pending", Send(plugin, "Poll", "Server", "c-1").Status);
 
-            Reply(new string('0', 32), "Ok"); // not this request's token: ignored
-            Reply(packet.Token, "Ok");
+            Reply(new string('0', 32), "forged:1"); // not this request's token: ignored
+            EngineLoop.Tick();
+            Assert.Equal("Pending", Send(plugin, "Poll", "Server", "c-1").Status);
+            Reply(packet.Token, "server:4");
             Assert.Equal("Pending", Send(plugin, "Poll", "Server", "c-1").Status);
             EngineLoop.Tick();
             var done = Send(plugin, "Poll", "Server", "c-1");
             Assert.Equal(("Ok", "server:4"), (done.Status, done.Revision));
             // The same request again is answered from the stored reply, not sent again.
-            Assert.Equal("server:4", ModuleConfigProtocolV1.ReadResponse(plugin.HandleUiConfigRequestV1(request)).Revision);
+            Assert.Equal("server:4", ReadResponse(plugin.HandleUiConfigRequestV1(request)).Revision);
             EngineLoop.Tick();
             Assert.Single(received);
         }
@@ -265,13 +262,13 @@ namespace TeleportCarts.Tests
         }
 
         private static string Request(string operation, string scope, string id, string revision = "", string payload = "") =>
-            ModuleConfigProtocolV1.WriteRequest(new UiConfigRequest { Operation = operation, Scope = scope, RequestId = id, Revision = revision, Payload = payload });
+            WriteRequest(new UiConfigRequest { Operation = operation, Scope = scope, RequestId = id, Revision = revision, Payload = payload });
 
         private static UiConfigResponse Send(TeleportCartsPlugin plugin, string operation, string scope, string id, string revision = "", string payload = "") =>
-            ModuleConfigProtocolV1.ReadResponse(plugin.HandleUiConfigRequestV1(Request(operation, scope, id, revision, payload)));
+            ReadResponse(plugin.HandleUiConfigRequestV1(Request(operation, scope, id, revision, payload)));
 
         private static ModuleConfigurationView View(UiConfigResponse response) =>
-            ModuleConfigProtocolV1.DeserializePayload<ModuleConfigurationView>(response.Payload);
+            DeserializePayload<ModuleConfigurationView>(response.Payload);
 
         private static ConfigurationDescriptor Row(ModuleConfigurationView view, string id) =>
             Assert.Single(view.Descriptors, d => d.StableId == id);

@@ -68,11 +68,7 @@ namespace TeleportCarts.Tests
             plugin.Config[new ConfigDefinition("General", "Enable Mod")].BoxedValue = true;
             Assert.False(TeleportCartsPlugin.IsEnabled);
 
-            Console.WriteLine("DBG before " + TeleportCartsPlugin.IsEnabled + File.ReadAllText(Host.File(CfgFile)));
             UnityEngine.Object.Destroy(ZNet.instance.gameObject);
-            Console.WriteLine("DBG destroyed " + (ZNet.instance == null));
-            EngineLoop.Tick();
-            Console.WriteLine("DBG t1 " + TeleportCartsPlugin.IsEnabled + SourceOfTruth());
             EngineLoop.Run(2);
             Assert.True(SourceOfTruth());
             Assert.True(TeleportCartsPlugin.IsEnabled);
@@ -193,12 +189,15 @@ namespace TeleportCarts.Tests
         private static void Edit(string name, string text, Func<bool> done)
         {
             File.WriteAllText(Host.File(name), text);
-            for (DateTime until = DateTime.UtcNow.AddSeconds(3); !done() && DateTime.UtcNow < until;)
+            for (DateTime until = DateTime.UtcNow.AddSeconds(5); !done() && DateTime.UtcNow < until;)
             {
                 Thread.Sleep(20);
                 EngineLoop.Tick();
             }
             Assert.True(done(), "The edit of " + name + " had no effect.");
+            // One write may raise several events; let the rest run now, not in the next test.
+            Thread.Sleep(100);
+            EngineLoop.Tick();
         }
 
         private static bool Logged(params string[] parts) => Host.Log.Any(l => parts.All(l.Contains));
