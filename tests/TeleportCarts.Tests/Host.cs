@@ -20,10 +20,11 @@ namespace TeleportCarts.Tests
     {
         public static string ConfigDir { get; private set; }
 
-        /// <summary>Clears the engine, the loader's lists and the log, and makes a new config folder.</summary>
+        /// <summary>Clears the engine, queued calls, the loader's lists and the log, and makes a new config folder.</summary>
         public static void Reset()
         {
             EngineLoop.Reset();
+            ZRpc.ClearQueue();
             Chainloader.PluginInfos.Clear();
             BepInEx.Logging.Logger.ClearLines();
             ConfigDir = Path.Combine(Path.GetTempPath(), "tcart-tests", Guid.NewGuid().ToString("N"));
