@@ -180,7 +180,6 @@ namespace TeleportCarts.Tests
         private static TeleportCartsPlugin Start(Action beforeStart = null)
         {
             Host.Reset();
-            ZRpc.ClearQueue();
             beforeStart?.Invoke();
             return Host.StartPlugin();
         }
