@@ -91,11 +91,6 @@ public static class EngineLoop
         Send(b, "Awake");
     }
 
-    internal static void AwakeHierarchy(GameObject go)
-    {
-        foreach (MonoBehaviour b in go.GetComponentsInChildren<MonoBehaviour>()) Awake(b);
-    }
-
     internal static void Destroyed(MonoBehaviour b)
     {
         if (b.m_awoken) Send(b, "OnDestroy");

@@ -71,7 +71,6 @@ public class Object
 public class GameObject : Object
 {
     internal readonly List<Component> m_components = new List<Component>();
-    private bool _activeSelf = true;
 
     public GameObject() : this("New Game Object") { }
 
@@ -96,13 +95,7 @@ public class GameObject : Object
     public int layer { get; set; }
 
     public bool activeInHierarchy =>
-        !m_destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-    public void SetActive(bool value)
-    {
-        _activeSelf = value;
-        if (activeInHierarchy) EngineLoop.AwakeHierarchy(this);
-    }
+        !m_destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
