@@ -169,7 +169,7 @@ namespace TeleportCarts.Tests
         {
             Host.Reset();
             var net = StartNet(server: true);
-            var toClient = new ZRpc("10.0.0.7");
+            var toClient = new ZRpc("clientHost");
             var atClient = new ZRpc("server.host");
             ZRpc.Connect(toClient, atClient);
             net.m_peers.Add(new ZNetPeer(toClient, 7));
@@ -202,7 +202,7 @@ namespace TeleportCarts.Tests
             Assert.Equal(before, File.ReadAllText(serverYaml));
             Assert.Null(Remote("Read", "Player", "p-1"));
 
-            net.m_adminList.Add("10.0.0.7");
+            net.m_adminList.Add("clientHost");
             Assert.True(View(Remote("Read", "Server", "r-2")).CanEdit);
             Assert.Equal("Ok", Remote("Apply", "Server", "a-2", read.Revision, payload).Status);
             Assert.Contains("SearchRadius: 30", File.ReadAllText(serverYaml));
@@ -222,7 +222,7 @@ namespace TeleportCarts.Tests
             Assert.Equal("Ok", Send(plugin, "Read", "Player", "c-p").Status);
 
             var toServer = new ZRpc("server.host");
-            var atServer = new ZRpc("10.0.0.7");
+            var atServer = new ZRpc("clientHost");
             ZRpc.Connect(toServer, atServer);
             net.m_peers.Add(new ZNetPeer(toServer, 1));
             var received = new List<Packet>();
