@@ -106,15 +106,6 @@ namespace TeleportCarts.Tests
             Input.ReleaseAll();
         }
 
-        private static void PressHotkey()
-        {
-            Input.PressKey(KeyCode.LeftShift);
-            Input.PressKey(KeyCode.C);
-            EngineLoop.Tick();
-            Input.ReleaseAll();
-            EngineLoop.Tick();
-        }
-
         // The stand-in's teleport takes 2 s (100 frames) before the player is moved.
         private static void Arrive() => EngineLoop.Run(120);
 
@@ -235,15 +226,15 @@ namespace TeleportCarts.Tests
 
             // Refusals, each with its localized message; the player stays.
             _cart.m_container.m_inventory.AddItem("CopperOre", teleportable: false);
-            PressHotkey();
+            Host.PressHotkey();
             Assert.Equal("The cart carries items that cannot go through a portal.", LastMessage);
             _cart.m_container.m_inventory.RemoveAll();
             ZoneSystem.instance.m_globalKeys.Add("noportals");
-            PressHotkey();
+            Host.PressHotkey();
             Assert.Equal("Teleporting is not possible right now.", LastMessage);
             ZoneSystem.instance.m_globalKeys.Clear();
             var blocker = NewCart(new Vector3(0, 0, 3.8f));
-            PressHotkey();
+            Host.PressHotkey();
             Assert.Equal("There is no room to place the cart on the other side.", LastMessage);
             Object.Destroy(blocker.gameObject);
             Assert.False(_player.IsTeleporting());
@@ -270,7 +261,7 @@ namespace TeleportCarts.Tests
             Chainloader.PluginInfos["org.bepinex.plugins.targetportal"] = new PluginInfo { Metadata = new BepInPlugin("org.bepinex.plugins.targetportal", "TargetPortal", "1.0.0") };
             var third = NewPortal("PortalC", new Vector3(-100, 0, -100));
             _player.m_hovering = _exit.gameObject;
-            PressHotkey();
+            Host.PressHotkey();
             Assert.True(TargetPortal.Map.Teleporting);
             Assert.False(_player.IsTeleporting());
             TargetPortal.Map.PickTarget(third);
@@ -415,11 +406,11 @@ namespace TeleportCarts.Tests
             chat.m_focused = true;
             _cart.AttachTo(_player.gameObject);
             _player.m_hovering = _door.gameObject;
-            PressHotkey();
+            Host.PressHotkey();
             Assert.False(_player.IsTeleporting());
 
             chat.m_focused = false;
-            PressHotkey();
+            Host.PressHotkey();
             Assert.True(_player.IsTeleporting());
             Arrive();
             Assert.True(_cart.IsAttached(_player));

@@ -6,6 +6,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using TeleportCarts;
@@ -18,6 +19,10 @@ namespace TeleportCarts.Tests
 {
     internal static class Host
     {
+        public const string ServerYamlFile = "branomex.TeleportCarts.server.yml";
+        public const string PlayerYamlFile = "branomex.TeleportCarts.yml";
+        public const string SyncRpc = "branomex.TeleportCarts ConfigSync";
+
         public static string ConfigDir { get; private set; }
 
         /// <summary>Clears the engine, queued calls, the loader's lists and the log, and makes a new config folder.</summary>
@@ -43,5 +48,37 @@ namespace TeleportCarts.Tests
         public static string[] Log => BepInEx.Logging.Logger.Lines.ToArray();
 
         public static string File(string name) => Path.Combine(ConfigDir, name);
+
+        /// <summary>Presses the cart hotkey (Shift+C) for one frame, then releases it.</summary>
+        public static void PressHotkey()
+        {
+            Input.PressKey(KeyCode.LeftShift);
+            Input.PressKey(KeyCode.C);
+            EngineLoop.Tick();
+            Input.ReleaseAll();
+            EngineLoop.Tick();
+        }
+
+        /// <summary>Ticks until done holds or the seconds pass, and returns done; the file watcher's
+        /// events come from another thread and run on a later frame.</summary>
+        public static bool TickUntil(Func<bool> done, double seconds)
+        {
+            for (DateTime until = DateTime.UtcNow.AddSeconds(seconds); !done() && DateTime.UtcNow < until;)
+            {
+                Thread.Sleep(20);
+                EngineLoop.Tick();
+            }
+            return done();
+        }
+
+        public static string ServerYaml(int radius = 10, bool portals = true, bool dungeons = true) =>
+            $"SchemaVersion: 1\nCarts:\n  Enabled: true\n  SearchRadius: {radius}\n  Teleport:\n    Portals: {{ Enabled: {Yaml(portals)} }}\n"
+            + $"    Dungeons: {{ Enabled: {Yaml(dungeons)} }}\n    Basements: {{ Enabled: true }}\nPlacement:\n  ForwardOffset: 0.8\n  ReattachRadius: 15\n";
+
+        public static string PlayerYaml(bool portals = true, bool dungeons = true) =>
+            $"SchemaVersion: 1\nCarts:\n  Enabled: true\n  Teleport:\n    Portals: {{ Enabled: {Yaml(portals)} }}\n"
+            + $"    Dungeons: {{ Enabled: {Yaml(dungeons)} }}\n    Basements: {{ Enabled: true }}\n";
+
+        private static string Yaml(bool value) => value ? "true" : "false";
     }
 }

@@ -23,16 +23,13 @@ namespace TeleportCarts.Tests
 {
     public class PolicyTests
     {
-        private const string Rpc = "branomex.TeleportCarts ConfigSync";
-        private const string ServerFile = "branomex.TeleportCarts.server.yml";
-        private const string PlayerFile = "branomex.TeleportCarts.yml";
         private const string CfgFile = "branomex.TeleportCarts.cfg";
 
         [Fact]
         public void ServerYamlIsWatchedValidatedAndPublishedToPeers()
         {
             Start();
-            Assert.Contains("SearchRadius: 10", File.ReadAllText(Host.File(ServerFile)));
+            Assert.Contains("SearchRadius: 10", File.ReadAllText(Host.File(Host.ServerYamlFile)));
             var heard = new List<string>();
             ZRpc client = Join(true, heard);
             Send(client, "hello\n0.2.0\n0.2.0");
@@ -41,12 +38,12 @@ namespace TeleportCarts.Tests
             Send(client, "hello\n0.3.0\n0.3.0");
             Assert.Contains("SearchRadius: 10", heard.Single());
 
-            Edit(ServerFile, ServerYaml(radius: 25), () => Policy.SearchRadius == 25f);
+            Edit(Host.ServerYamlFile, Host.ServerYaml(radius: 25), () => Policy.SearchRadius == 25f);
             EngineLoop.Run(2);
             Assert.Contains("SearchRadius: 25", heard.Last());
             int sent = heard.Count;
-            Edit(ServerFile, ServerYaml(radius: 0), () => Logged("retained the previous valid server YAML: Carts.SearchRadius"));
-            Edit(ServerFile, ServerYaml() + "Unknown: 1\n", () => Logged("retained the previous valid server YAML", "Unknown"));
+            Edit(Host.ServerYamlFile, Host.ServerYaml(radius: 0), () => Logged("retained the previous valid server YAML: Carts.SearchRadius"));
+            Edit(Host.ServerYamlFile, Host.ServerYaml() + "Unknown: 1\n", () => Logged("retained the previous valid server YAML", "Unknown"));
             EngineLoop.Run(2);
             Assert.Equal(25f, Policy.SearchRadius);
             Assert.Equal(sent, heard.Count);
@@ -59,7 +56,7 @@ namespace TeleportCarts.Tests
             var heard = new List<string>();
             ZRpc server = Join(false, heard);
             Assert.Equal("hello\n0.3.0\n0.3.0", heard.Single());
-            Send(server, Values("0.3.0", false, "On", false, ServerYaml(radius: 42, portals: false)));
+            Send(server, Values("0.3.0", false, "On", false, Host.ServerYaml(radius: 42, portals: false)));
             Assert.False(SourceOfTruth());
             Assert.Equal(42f, Policy.SearchRadius);
             Assert.False(Policy.IsTransitionEnabled(CartTransitionKind.Portal, false));
@@ -79,21 +76,21 @@ namespace TeleportCarts.Tests
         {
             Start();
             ZRpc server = Join(false, new List<string>());
-            Send(server, Values("0.2.0", false, "On", false, ServerYaml(radius: 42)));
+            Send(server, Values("0.2.0", false, "On", false, Host.ServerYaml(radius: 42)));
             Assert.True(Logged("[Warning:ServerSync] Refused the TeleportCarts configuration from the server"));
             Assert.True(SourceOfTruth());
             Assert.Equal(10f, Policy.SearchRadius);
 
-            Send(server, Values("0.3.0", false, "Off", false, ServerYaml(radius: 42)));
+            Send(server, Values("0.3.0", false, "Off", false, Host.ServerYaml(radius: 42)));
             Assert.False(SourceOfTruth());
             Assert.Equal(42f, Policy.SearchRadius);
             Assert.True(TeleportCartsPlugin.IsEnabled);
 
-            Send(server, Values("0.3.0", true, "On", false, ServerYaml(radius: 43)));
+            Send(server, Values("0.3.0", true, "On", false, Host.ServerYaml(radius: 43)));
             Assert.Equal(43f, Policy.SearchRadius);
             Assert.True(TeleportCartsPlugin.IsEnabled);
 
-            Send(server, Values("0.3.0", false, "On", false, ServerYaml(radius: 0)));
+            Send(server, Values("0.3.0", false, "On", false, Host.ServerYaml(radius: 0)));
             Assert.True(Logged("Rejected TeleportCarts server snapshot: Carts.SearchRadius"));
             Assert.Equal(43f, Policy.SearchRadius);
             Assert.False(TeleportCartsPlugin.IsEnabled);
@@ -103,12 +100,12 @@ namespace TeleportCarts.Tests
         public void PlayerYamlNarrowsButNeverWidensTheServerPolicy()
         {
             Start();
-            Assert.Contains("can only turn off what the server allows", File.ReadAllText(Host.File(PlayerFile)));
-            Edit(PlayerFile, PlayerYaml(portals: false), () => !Policy.IsTransitionEnabled(CartTransitionKind.Portal, false));
+            Assert.Contains("can only turn off what the server allows", File.ReadAllText(Host.File(Host.PlayerYamlFile)));
+            Edit(Host.PlayerYamlFile, Host.PlayerYaml(portals: false), () => !Policy.IsTransitionEnabled(CartTransitionKind.Portal, false));
             Assert.True(Policy.IsTransitionEnabled(CartTransitionKind.Dungeon, false));
-            Edit(PlayerFile, PlayerYaml() + "Bogus: 1\n", () => Logged("retained the previous valid local player YAML", "Bogus"));
+            Edit(Host.PlayerYamlFile, Host.PlayerYaml() + "Bogus: 1\n", () => Logged("retained the previous valid local player YAML", "Bogus"));
             Assert.False(Policy.IsTransitionEnabled(CartTransitionKind.Portal, false));
-            Edit(ServerFile, ServerYaml(dungeons: false), () => !Policy.IsTransitionEnabled(CartTransitionKind.Dungeon, false));
+            Edit(Host.ServerYamlFile, Host.ServerYaml(dungeons: false), () => !Policy.IsTransitionEnabled(CartTransitionKind.Dungeon, false));
             Assert.True(Policy.PlayerPreferences.Carts.Teleport.Dungeons.Enabled);
         }
 
@@ -124,14 +121,14 @@ namespace TeleportCarts.Tests
             string edited = cfg.Replace("Enable Mod = true", "Enable Mod = false").Replace("Diagnostics = false", "Diagnostics = true");
             Edit(CfgFile, edited, () => !TeleportCartsPlugin.IsEnabled);
             Assert.True(TeleportCartsPlugin.DiagnosticsEnabled);
-            Edit(ServerFile, ServerYaml(radius: 20), () => Policy.SearchRadius == 20f);
+            Edit(Host.ServerYamlFile, Host.ServerYaml(radius: 20), () => Policy.SearchRadius == 20f);
             Assert.True(Logged("[Info:TeleportCarts] TeleportCarts: Accepted server YAML: enabled=True, searchRadius=20"));
             Edit(CfgFile, cfg + "not a setting\n", () => Logged("[Error:TeleportCarts] Could not reload branomex.TeleportCarts.cfg"));
             Assert.False(TeleportCartsPlugin.IsEnabled);
 
             Edit(CfgFile, cfg, () => !TeleportCartsPlugin.DiagnosticsEnabled);
             int diagnostics = Host.Log.Count(l => l.Contains("] TeleportCarts: "));
-            Edit(ServerFile, ServerYaml(radius: 30), () => Policy.SearchRadius == 30f);
+            Edit(Host.ServerYamlFile, Host.ServerYaml(radius: 30), () => Policy.SearchRadius == 30f);
             Assert.Equal(diagnostics, Host.Log.Count(l => l.Contains("] TeleportCarts: ")));
         }
 
@@ -156,11 +153,11 @@ namespace TeleportCarts.Tests
         [Fact]
         public void PolicyValidationRejectsBadShapesAndRangesAndFillsCreatureDefaults()
         {
-            Assert.Null(ServerError(ServerYaml(radius: 100)));
-            Assert.StartsWith("Placement.ForwardOffset", ServerError(ServerYaml().Replace("ForwardOffset: 0.8", "ForwardOffset: 21")));
-            Assert.StartsWith("Placement.ForwardOffset", ServerError(ServerYaml().Replace("ReattachRadius: 15", "ReattachRadius: 0")));
-            Assert.StartsWith("Only SchemaVersion 1", ServerError(ServerYaml(radius: 0).Replace("SchemaVersion: 1", "SchemaVersion: 2")));
-            Assert.StartsWith("Carts, Carts.Teleport", ServerError(ServerYaml().Replace("Dungeons: { Enabled: true }", "Dungeons: ~")));
+            Assert.Null(ServerError(Host.ServerYaml(radius: 100)));
+            Assert.StartsWith("Placement.ForwardOffset", ServerError(Host.ServerYaml().Replace("ForwardOffset: 0.8", "ForwardOffset: 21")));
+            Assert.StartsWith("Placement.ForwardOffset", ServerError(Host.ServerYaml().Replace("ReattachRadius: 15", "ReattachRadius: 0")));
+            Assert.StartsWith("Only SchemaVersion 1", ServerError(Host.ServerYaml(radius: 0).Replace("SchemaVersion: 1", "SchemaVersion: 2")));
+            Assert.StartsWith("Carts, Carts.Teleport", ServerError(Host.ServerYaml().Replace("Dungeons: { Enabled: true }", "Dungeons: ~")));
             var partial = new DeserializerBuilder().Build().Deserialize<CartServerPolicy>("Carts:\n  PulledByCreatures: ~\n");
             Assert.True(EffectiveCartPolicy.Create(partial, PlayerCartPreferences.CreateDefault()).MountCartsEnabled);
 
@@ -188,12 +185,7 @@ namespace TeleportCarts.Tests
         private static void Edit(string name, string text, Func<bool> done)
         {
             File.WriteAllText(Host.File(name), text);
-            for (DateTime until = DateTime.UtcNow.AddSeconds(5); !done() && DateTime.UtcNow < until;)
-            {
-                Thread.Sleep(20);
-                EngineLoop.Tick();
-            }
-            Assert.True(done(), "The edit of " + name + " had no effect.");
+            Assert.True(Host.TickUntil(done, 5), "The edit of " + name + " had no effect.");
             // One write may raise several events; let the rest run now, not in the next test.
             Thread.Sleep(100);
             EngineLoop.Tick();
@@ -211,14 +203,14 @@ namespace TeleportCarts.Tests
             var remote = new ZRpc("other");
             ZRpc.Connect(local, remote);
             net.m_peers.Add(new ZNetPeer(local, 2L));
-            remote.Register<string>(Rpc, (_, message) => heard.Add(message));
+            remote.Register<string>(Host.SyncRpc, (_, message) => heard.Add(message));
             EngineLoop.Run(2);
             return remote;
         }
 
         private static void Send(ZRpc from, string message)
         {
-            from.Invoke(Rpc, message);
+            from.Invoke(Host.SyncRpc, message);
             EngineLoop.Run(2);
         }
 
@@ -226,7 +218,7 @@ namespace TeleportCarts.Tests
         /// an admin, the two synced entries and the YAML policy.</summary>
         private static string Values(string version, bool admin, string force, bool enable, string yaml) => string.Join("\n",
             "values", version, version, admin ? "1" : "0", "entry\tGeneral\tForce Server Config\t" + force,
-            "entry\tGeneral\tEnable Mod\t" + B(enable), "custom\tYamlPolicy\t" + TomlTypeConverter.ConvertToString(yaml, typeof(string)));
+            "entry\tGeneral\tEnable Mod\t" + (enable ? "true" : "false"), "custom\tYamlPolicy\t" + TomlTypeConverter.ConvertToString(yaml, typeof(string)));
 
         private static bool SourceOfTruth() =>
             ((ConfigSync)typeof(TeleportCartsPlugin).GetField("Sync", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).IsSourceOfTruth;
@@ -236,14 +228,5 @@ namespace TeleportCarts.Tests
             try { CartServerPolicyValidator.Validate(new DeserializerBuilder().Build().Deserialize<CartServerPolicy>(yaml)); return null; }
             catch (InvalidDataException error) { return error.Message; }
         }
-
-        private static string ServerYaml(int radius = 10, bool portals = true, bool dungeons = true) =>
-            $"SchemaVersion: 1\nCarts:\n  Enabled: true\n  SearchRadius: {radius}\n  Teleport:\n    Portals: {{ Enabled: {B(portals)} }}\n"
-            + $"    Dungeons: {{ Enabled: {B(dungeons)} }}\n    Basements: {{ Enabled: true }}\nPlacement:\n  ForwardOffset: 0.8\n  ReattachRadius: 15\n";
-
-        private static string PlayerYaml(bool portals = true) =>
-            $"SchemaVersion: 1\nCarts:\n  Enabled: true\n  Teleport:\n    Portals: {{ Enabled: {B(portals)} }}\n    Dungeons: {{ Enabled: true }}\n    Basements: {{ Enabled: true }}\n";
-
-        private static string B(bool value) => value ? "true" : "false";
     }
 }

@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using BepInEx.Configuration;
 using Branomex.Shared.YamlEditor;
 using ServerSync;
@@ -20,16 +19,12 @@ namespace TeleportCarts.Tests
 {
     public class YamlEditorTests
     {
-        private const string ServerFile = "branomex.TeleportCarts.server.yml";
-        private const string PlayerFile = "branomex.TeleportCarts.yml";
         private const string Channel = "branomex.TeleportCarts.YamlEditor.server";
-        private const string Sync = "branomex.TeleportCarts ConfigSync";
 
         [Fact]
         public void ButtonOpensEditorWhoseSaveAndDiscardWriteOrKeepThePlayerYaml()
         {
             Host.Reset();
-            ZRpc.ClearQueue();
             Player player = PortalWorld();
             var plugin = Host.StartPlugin();
             Action<ConfigEntryBase> drawer = Drawer(plugin, out ConfigEntryBase entry);
@@ -38,27 +33,27 @@ namespace TeleportCarts.Tests
 
             Open(drawer, entry);
             YamlEditorState state = YamlEditorRegistry.State;
-            Assert.Equal(Read(ServerFile), state.Buffers["server"]);
-            Assert.Equal(Read(PlayerFile), state.Buffers["player"]);
+            Assert.Equal(Read(Host.ServerYamlFile), state.Buffers["server"]);
+            Assert.Equal(Read(Host.PlayerYamlFile), state.Buffers["player"]);
             Assert.True(YamlEditorRegistry.Documents.All(state.IsEditable));
-            PressHotkey();
+            Host.PressHotkey();
             Assert.False(player.IsTeleporting());
 
-            string before = Read(PlayerFile);
+            string before = Read(Host.PlayerYamlFile);
             state.Buffers["player"] = "Carts:\n  Teleport: ~\n";
             EngineLoop.Tick();
             Assert.True(state.HasErrors);
             Click("Save");
             Assert.True(YamlEditorRegistry.IsOpen);
-            Assert.Equal(before, Read(PlayerFile));
+            Assert.Equal(before, Read(Host.PlayerYamlFile));
 
-            string edited = PlayerYaml(false);
+            string edited = Host.PlayerYaml(dungeons: false);
             state.Buffers["player"] = edited;
             EngineLoop.Tick();
             Click("Save");
             Assert.False(YamlEditorRegistry.IsOpen);
-            Assert.Equal(edited, Read(PlayerFile));
-            Until(() => !TeleportCartsPlugin.Policy.IsTransitionEnabled(CartTransitionKind.Dungeon, false));
+            Assert.Equal(edited, Read(Host.PlayerYamlFile));
+            Assert.True(Host.TickUntil(() => !TeleportCartsPlugin.Policy.IsTransitionEnabled(CartTransitionKind.Dungeon, false), 3));
 
             Open(drawer, entry);
             Click("A+");
@@ -68,10 +63,10 @@ namespace TeleportCarts.Tests
             int size = Pref("FontSize");
             Assert.Equal(1, Pref("Maximized"));
             Assert.Equal(55, Pref("Opacity"));
-            YamlEditorRegistry.State.Buffers["player"] = PlayerYaml(true);
+            YamlEditorRegistry.State.Buffers["player"] = Host.PlayerYaml();
             Click("Discard");
             Assert.False(YamlEditorRegistry.IsOpen);
-            Assert.Equal(edited, Read(PlayerFile));
+            Assert.Equal(edited, Read(Host.PlayerYamlFile));
 
             // The next session starts from the kept choices: one more step, and back to windowed.
             Open(drawer, entry);
@@ -81,7 +76,7 @@ namespace TeleportCarts.Tests
             Assert.Equal(0, Pref("Maximized", 1));
             Click("Discard");
             Assert.Empty(EngineLoop.Exceptions);
-            PressHotkey();
+            Host.PressHotkey();
             Assert.True(player.IsTeleporting());
         }
 
@@ -89,24 +84,23 @@ namespace TeleportCarts.Tests
         public void AdminClientSavesServerYamlOnTheHostWhichReloadsAndRepublishes()
         {
             Host.Reset();
-            ZRpc.ClearQueue();
             var replies = new List<string>();
             var heard = new List<string>();
             ZRpc client = HostWith("admin1", admin: true, replies, heard);
             Host.StartPlugin();
-            Send(client, Sync, "hello\n" + TeleportCartsPlugin.ModVersion + "\n" + TeleportCartsPlugin.ModVersion);
+            Send(client, Host.SyncRpc, "hello\n" + TeleportCartsPlugin.ModVersion + "\n" + TeleportCartsPlugin.ModVersion);
 
             Send(client, Channel + ".Fetch", "t1");
-            Assert.Equal("t1\nok\n" + Read(ServerFile), replies.Last());
-            Send(client, Channel + ".Save", "t2\n" + ServerYaml(25));
+            Assert.Equal("t1\nok\n" + Read(Host.ServerYamlFile), replies.Last());
+            Send(client, Channel + ".Save", "t2\n" + Host.ServerYaml(25));
             Assert.Equal("t2\nok\n", replies.Last());
-            Assert.Equal(ServerYaml(25), Read(ServerFile));
+            Assert.Equal(Host.ServerYaml(25), Read(Host.ServerYamlFile));
             Assert.Equal(25f, TeleportCartsPlugin.Policy.SearchRadius);
             Assert.Contains("SearchRadius: 25", heard.Last());
 
-            Send(client, Channel + ".Save", "t3\n" + ServerYaml(0));
+            Send(client, Channel + ".Save", "t3\n" + Host.ServerYaml(0));
             Assert.StartsWith("t3\ninvalid\nCarts.SearchRadius", replies.Last());
-            Assert.Equal(ServerYaml(25), Read(ServerFile));
+            Assert.Equal(Host.ServerYaml(25), Read(Host.ServerYamlFile));
             Assert.Equal(25f, TeleportCartsPlugin.Policy.SearchRadius);
             Assert.Contains("SearchRadius: 25", heard.Last());
             Assert.Empty(EngineLoop.Exceptions);
@@ -116,16 +110,15 @@ namespace TeleportCarts.Tests
         public void HostRefusesFetchAndSaveFromAPlayerWhoIsNoAdmin()
         {
             Host.Reset();
-            ZRpc.ClearQueue();
             var replies = new List<string>();
             ZRpc client = HostWith("player1", admin: false, replies, new List<string>());
             Host.StartPlugin();
-            string kept = Read(ServerFile);
+            string kept = Read(Host.ServerYamlFile);
 
             Send(client, Channel + ".Fetch", "t1");
-            Send(client, Channel + ".Save", "t2\n" + ServerYaml(25));
+            Send(client, Channel + ".Save", "t2\n" + Host.ServerYaml(25));
             Assert.Equal(new[] { "t1\ndenied", "t2\ndenied" }, replies.Select(r => string.Join("\n", r.Split('\n').Take(2))));
-            Assert.Equal(kept, Read(ServerFile));
+            Assert.Equal(kept, Read(Host.ServerYamlFile));
             Assert.Equal(10f, TeleportCartsPlugin.Policy.SearchRadius);
         }
 
@@ -136,7 +129,6 @@ namespace TeleportCarts.Tests
         public void ClientEditsTheServerDocumentOnlyAfterTheHostSentIt()
         {
             Host.Reset();
-            ZRpc.ClearQueue();
             var net = new GameObject("ZNet").AddComponent<ZNet>();
             net.m_isServer = false;
             var local = new ZRpc("server");
@@ -148,7 +140,7 @@ namespace TeleportCarts.Tests
             host.Register<string>(Channel + ".Fetch", (_, token) => host.Invoke(Channel + ".Reply", token + "\n" + answer));
             host.Register<string>(Channel + ".Save", (_, wire) => { saved.Add(wire); host.Invoke(Channel + ".Reply", wire.Split('\n')[0] + "\n" + answer); });
             var plugin = Host.StartPlugin();
-            Send(host, Sync, "values\n0.3.0\n0.3.0\n0\ncustom\tYamlPolicy\t" + TomlTypeConverter.ConvertToString(ServerYaml(42), typeof(string)));
+            Send(host, Host.SyncRpc, "values\n0.3.0\n0.3.0\n0\ncustom\tYamlPolicy\t" + TomlTypeConverter.ConvertToString(Host.ServerYaml(42), typeof(string)));
             Assert.Equal(42f, TeleportCartsPlugin.Policy.SearchRadius);
             Action<ConfigEntryBase> drawer = Drawer(plugin, out ConfigEntryBase entry);
             YamlDocument server = YamlEditorRegistry.Documents.Single(d => d.Id == "server");
@@ -164,16 +156,16 @@ namespace TeleportCarts.Tests
             Assert.True(state.IsEditable(YamlEditorRegistry.Documents.Single(d => d.Id == "player")));
             Click("Discard");
 
-            answer = "ok\n" + ServerYaml(42);
+            answer = "ok\n" + Host.ServerYaml(42);
             Open(drawer, entry);
             state = YamlEditorRegistry.State;
             Assert.True(state.IsEditable(server));
-            Assert.Equal(ServerYaml(42), state.Buffers["server"]);
-            state.Buffers["server"] = ServerYaml(30);
+            Assert.Equal(Host.ServerYaml(42), state.Buffers["server"]);
+            state.Buffers["server"] = Host.ServerYaml(30);
             answer = "invalid\nthe disk is full";
             EngineLoop.Tick();
             Click("Save");
-            Assert.EndsWith("\n" + ServerYaml(30), saved.Single());
+            Assert.EndsWith("\n" + Host.ServerYaml(30), saved.Single());
             Assert.Equal("The server did not save " + server.DisplayName + ": the disk is full", state.SaveErrors.Single());
             Assert.True(YamlEditorRegistry.IsOpen);
             Assert.False(state.IsSaving);
@@ -225,7 +217,7 @@ namespace TeleportCarts.Tests
             net.m_peers.Add(new ZNetPeer(local, 2L));
             if (admin) net.m_adminList.Add(name);
             client.Register<string>(Channel + ".Reply", (_, wire) => replies.Add(wire));
-            client.Register<string>(Sync, (_, wire) => heard.Add(wire));
+            client.Register<string>(Host.SyncRpc, (_, wire) => heard.Add(wire));
             return client;
         }
 
@@ -251,43 +243,15 @@ namespace TeleportCarts.Tests
             EngineLoop.Run(2);
         }
 
-        private static void PressHotkey()
-        {
-            Input.PressKey(KeyCode.LeftShift);
-            Input.PressKey(KeyCode.C);
-            EngineLoop.Tick();
-            Input.ReleaseAll();
-            EngineLoop.Run(3);
-        }
-
         private static void Send(ZRpc from, string name, string wire)
         {
             from.Invoke(name, wire);
             EngineLoop.Run(2);
         }
 
-        /// <summary>Ticks until done holds; the file watcher's events arrive on a later frame.</summary>
-        private static void Until(Func<bool> done)
-        {
-            for (DateTime until = DateTime.UtcNow.AddSeconds(3); !done() && DateTime.UtcNow < until;)
-            {
-                Thread.Sleep(20);
-                EngineLoop.Tick();
-            }
-            Assert.True(done());
-        }
-
         private static string Read(string name) => File.ReadAllText(Host.File(name));
 
         /// <summary>The window's view choice kept in PlayerPrefs under its key.</summary>
         private static int Pref(string name, int otherwise = 0) => PlayerPrefs.GetInt("Branomex.YamlEditor." + name, otherwise);
-
-        private static string ServerYaml(int radius) =>
-            $"SchemaVersion: 1\nCarts:\n  Enabled: true\n  SearchRadius: {radius}\n  Teleport:\n    Portals: {{ Enabled: true }}\n"
-            + "    Dungeons: { Enabled: true }\n    Basements: { Enabled: true }\nPlacement:\n  ForwardOffset: 0.8\n  ReattachRadius: 15\n";
-
-        private static string PlayerYaml(bool dungeons) =>
-            "SchemaVersion: 1\nCarts:\n  Enabled: true\n  Teleport:\n    Portals: { Enabled: true }\n"
-            + $"    Dungeons: {{ Enabled: {(dungeons ? "true" : "false")} }}\n    Basements: {{ Enabled: true }}\n";
     }
 }
