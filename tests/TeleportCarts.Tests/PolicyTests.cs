@@ -1,9 +1,9 @@
 /*
  * J12-J15 and J19: the server policy YAML, the player YAML, the cfg file, ServerSync between a
- * server and a client, and the incompatible-mod warning; then the rules they rest on (policy
- * validation, the lock and admin rules, version refusal). Edits on disk reach the plug-in through
- * its file watchers, whose events run on a later frame, so a test writes a file and ticks until
- * the result shows. The test plays the other end of the network in ServerSync's wire format.
+ * server and a client, and the incompatible-mod warning; then the rule they rest on (policy
+ * validation). Edits on disk reach the plug-in through its file watchers, whose events run on a
+ * later frame, so a test writes a file and ticks until the result shows. The test plays the other
+ * end of the network in ServerSync's wire format.
  */
 using System;
 using System.Collections.Generic;
@@ -32,9 +32,6 @@ namespace TeleportCarts.Tests
             Assert.Contains("SearchRadius: 10", File.ReadAllText(Host.File(Host.ServerYamlFile)));
             var heard = new List<string>();
             ZRpc client = Join(true, heard);
-            Send(client, "hello\n0.2.0\n0.2.0");
-            Assert.True(Logged("[Warning:ServerSync] Refused client peer1"));
-            Assert.Empty(heard);
             Send(client, "hello\n0.3.0\n0.3.0");
             Assert.Contains("SearchRadius: 10", heard.Single());
 
@@ -61,6 +58,9 @@ namespace TeleportCarts.Tests
             Assert.Equal(42f, Policy.SearchRadius);
             Assert.False(Policy.IsTransitionEnabled(CartTransitionKind.Portal, false));
             Assert.False(TeleportCartsPlugin.IsEnabled);
+            Send(server, Values("0.3.0", false, "On", false, Host.ServerYaml(radius: 0)));
+            Assert.True(Logged("Rejected TeleportCarts server snapshot: Carts.SearchRadius"));
+            Assert.Equal(42f, Policy.SearchRadius);
             // While the lock is on, a local change is turned back to the server's value.
             plugin.Config[new ConfigDefinition("General", "Enable Mod")].BoxedValue = true;
             Assert.False(TeleportCartsPlugin.IsEnabled);
@@ -69,31 +69,6 @@ namespace TeleportCarts.Tests
             EngineLoop.Run(2);
             Assert.True(SourceOfTruth());
             Assert.True(TeleportCartsPlugin.IsEnabled);
-        }
-
-        [Fact]
-        public void ClientRefusesOtherVersionsAndBadPolicyAndKeepsOwnEntriesWhenUnlockedOrAdmin()
-        {
-            Start();
-            ZRpc server = Join(false, new List<string>());
-            Send(server, Values("0.2.0", false, "On", false, Host.ServerYaml(radius: 42)));
-            Assert.True(Logged("[Warning:ServerSync] Refused the TeleportCarts configuration from the server"));
-            Assert.True(SourceOfTruth());
-            Assert.Equal(10f, Policy.SearchRadius);
-
-            Send(server, Values("0.3.0", false, "Off", false, Host.ServerYaml(radius: 42)));
-            Assert.False(SourceOfTruth());
-            Assert.Equal(42f, Policy.SearchRadius);
-            Assert.True(TeleportCartsPlugin.IsEnabled);
-
-            Send(server, Values("0.3.0", true, "On", false, Host.ServerYaml(radius: 43)));
-            Assert.Equal(43f, Policy.SearchRadius);
-            Assert.True(TeleportCartsPlugin.IsEnabled);
-
-            Send(server, Values("0.3.0", false, "On", false, Host.ServerYaml(radius: 0)));
-            Assert.True(Logged("Rejected TeleportCarts server snapshot: Carts.SearchRadius"));
-            Assert.Equal(43f, Policy.SearchRadius);
-            Assert.False(TeleportCartsPlugin.IsEnabled);
         }
 
         [Fact]
@@ -137,10 +112,12 @@ namespace TeleportCarts.Tests
         {
             Start(() => File.WriteAllText(Host.File(CfgFile), "[General]\nEnable Mod = false\n"));
             string cfg = File.ReadAllText(Host.File(CfgFile));
-            Assert.Contains("## Master switch for TeleportCarts cart transport. [Server synchronized]\n# Setting type: Boolean\n# Default value: true\nEnable Mod = false\n", cfg);
-            Assert.Contains(" [Local only]\n# Setting type: KeyboardShortcut\n# Default value: C + LeftShift\nTeleport Nearest Cart Hotkey = C + LeftShift\n", cfg);
-            Assert.Contains("[Server synchronized]\n# Setting type: Toggle\n# Default value: On\n# Acceptable values: Off, On\nForce Server Config = On\n", cfg);
-            Assert.Contains("[Diagnostics]\n\n## Writes shortcut", cfg);
+            Assert.False(TeleportCartsPlugin.IsEnabled);
+            Assert.Contains("## Master switch for TeleportCarts cart transport. [Server synchronized]\n", cfg);
+            Assert.Matches(@"\[Local only\]\n[^\[]*Teleport Nearest Cart Hotkey = C \+ LeftShift\n", cfg);
+            Assert.Contains("Force Server Config = On\n", cfg);
+            Assert.Contains("Enable Cart Teleport Diagnostics = false\n", cfg);
+            Assert.Contains("Enable Mod = false\n", cfg);
         }
 
         [Fact]

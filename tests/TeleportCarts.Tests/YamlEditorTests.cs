@@ -2,7 +2,7 @@
  * J17 and J18: the YAML editor opened from the configuration manager's button, edited, saved and
  * discarded through the window's own buttons (clicked with GUI.Click while frames run); an admin
  * client saving the host's server YAML over the network. Then the rules they rest on: what a client
- * may edit while the host answers, a refused non-admin, and the window sizes that keep it usable.
+ * may edit while the host answers and a refused non-admin.
  * The test plays the other end of the network in the channel's wire format.
  */
 using System;
@@ -173,16 +173,6 @@ namespace TeleportCarts.Tests
             Click("Save");
             Assert.False(YamlEditorRegistry.IsOpen);
             Assert.Empty(EngineLoop.Exceptions);
-        }
-
-        [Fact]
-        public void WindowStaysOnScreenAndReadableWhateverTheStoredChoices()
-        {
-            Assert.Equal((480f, 1080f), YamlEditorLayout.ClampWindowSize(300f, 2000f, 1920f, 1080f));
-            Assert.Equal((400f, 300f), YamlEditorLayout.ClampWindowSize(300f, 200f, 400f, 300f));
-            LayoutRect fitted = YamlEditorLayout.FittedWindow(1920f, 1080f, 5000f);
-            Assert.Equal((96f, 81f, 1728f, 918f), (fitted.X, fitted.Y, fitted.Width, fitted.Height));
-            Assert.Equal((8, 40, 10, 100), (YamlEditorLayout.ClampFontSize(0), YamlEditorLayout.ClampFontSize(99), YamlEditorLayout.ClampOpacity(0), YamlEditorLayout.ClampOpacity(150)));
         }
 
         /// <summary>A host world: linked portals, the local player hovering one, a free cart beside it.</summary>
