@@ -53,12 +53,12 @@ namespace TeleportCarts.Tests
             var heard = new List<string>();
             ZRpc server = Join(false, heard);
             Assert.Equal("hello\n0.3.0\n0.3.0", heard.Single());
-            Send(server, Values("0.3.0", false, "On", false, Host.ServerYaml(radius: 42, portals: false)));
+            Send(server, Values(Host.ServerYaml(radius: 42, portals: false)));
             Assert.False(SourceOfTruth());
             Assert.Equal(42f, Policy.SearchRadius);
             Assert.False(Policy.IsTransitionEnabled(CartTransitionKind.Portal, false));
             Assert.False(TeleportCartsPlugin.IsEnabled);
-            Send(server, Values("0.3.0", false, "On", false, Host.ServerYaml(radius: 0)));
+            Send(server, Values(Host.ServerYaml(radius: 0)));
             Assert.True(Logged("Rejected TeleportCarts server snapshot: Carts.SearchRadius"));
             Assert.Equal(42f, Policy.SearchRadius);
             // While the lock is on, a local change is turned back to the server's value.
@@ -191,11 +191,11 @@ namespace TeleportCarts.Tests
             EngineLoop.Run(2);
         }
 
-        /// <summary>A server's values message: its version (also its minimum), whether the client is
-        /// an admin, the two synced entries and the YAML policy.</summary>
-        private static string Values(string version, bool admin, string force, bool enable, string yaml) => string.Join("\n",
-            "values", version, version, admin ? "1" : "0", "entry\tGeneral\tForce Server Config\t" + force,
-            "entry\tGeneral\tEnable Mod\t" + (enable ? "true" : "false"), "custom\tYamlPolicy\t" + TomlTypeConverter.ConvertToString(yaml, typeof(string)));
+        /// <summary>A server's values message: version 0.3.0 (also its minimum), a client that is no
+        /// admin, the two synced entries (the lock on, the mod off) and the YAML policy.</summary>
+        private static string Values(string yaml) => string.Join("\n",
+            "values", "0.3.0", "0.3.0", "0", "entry\tGeneral\tForce Server Config\tOn",
+            "entry\tGeneral\tEnable Mod\tfalse", "custom\tYamlPolicy\t" + TomlTypeConverter.ConvertToString(yaml, typeof(string)));
 
         private static bool SourceOfTruth() =>
             ((ConfigSync)typeof(TeleportCartsPlugin).GetField("Sync", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).IsSourceOfTruth;
