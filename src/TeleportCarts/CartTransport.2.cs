@@ -127,7 +127,7 @@ namespace TeleportCarts
                 return _dungeonTransitionKind.Value;
             }
 
-            return player.InInterior() || IsInBasement() ? CartTransitionKind.Dungeon : CartTransitionKind.Portal;
+            return IsInBasement() ? CartTransitionKind.Basement : player.InInterior() ? CartTransitionKind.Dungeon : CartTransitionKind.Portal;
         }
 
         public static bool TryGetAttached(Player player, EffectiveCartPolicy policy, out Vagon cart)
@@ -505,6 +505,7 @@ namespace TeleportCarts
         private static Bounds GetBoundsAtPose(Collider collider, Vector3 position, Quaternion rotation)
         {
             Bounds localBounds = collider.bounds;
+            rotation = rotation * Quaternion.Inverse(collider.transform.rotation);
             Vector3 center = position + rotation * (localBounds.center - collider.transform.position);
             Vector3 extents = localBounds.extents;
             Vector3 xAxis = rotation * Vector3.right;

@@ -229,14 +229,14 @@ internal static class CartTransport
     /// <summary>
     /// Checked in priority order: an active portal transition, then an active dungeon transition
     /// with its stored or current kind, then a leftover stored kind. Last comes a guess from where
-    /// the player is now, where being inside or in a basement both give Dungeon.
+    /// the player is now: a basement gives Basement, and being inside gives Dungeon.
     /// </summary>
     public static CartTransitionKind ClassifyCurrentTransition(Player player)
     {
         if (_portalTransition) return CartTransitionKind.Portal;
         if (_dungeonTransition) return _dungeonTransitionKind ?? (IsInBasement() ? CartTransitionKind.Basement : CartTransitionKind.Dungeon);
         if (_dungeonTransitionKind.HasValue) return _dungeonTransitionKind.Value;
-        return player.InInterior() || IsInBasement() ? CartTransitionKind.Dungeon : CartTransitionKind.Portal;
+        return IsInBasement() ? CartTransitionKind.Basement : player.InInterior() ? CartTransitionKind.Dungeon : CartTransitionKind.Portal;
     }
 
     /// <summary>
@@ -591,6 +591,8 @@ internal static class CartTransport
     private static Bounds GetBoundsAtPose(Collider collider, Vector3 position, Quaternion rotation)
     {
         Bounds original = collider.bounds;
+        // The world bounds already hold the current rotation, so only the turn from it is applied.
+        rotation = rotation * Quaternion.Inverse(collider.transform.rotation);
         Vector3 center = position + rotation * (original.center - collider.transform.position);
         Vector3 e = original.extents;
         Vector3 ex = rotation * Vector3.right, ey = rotation * Vector3.up, ez = rotation * Vector3.forward;

@@ -400,7 +400,9 @@ public sealed class TeleportCartsPlugin : BaseUnityPlugin
     private void ReloadPlayerYamlCore()
     {
         if (!File.Exists(_playerYamlPath)) File.WriteAllText(_playerYamlPath, DefaultPlayerYamlTemplate());
-        string yaml = File.ReadAllText(_playerYamlPath);
+        string yaml;
+        try { yaml = File.ReadAllText(_playerYamlPath); }
+        catch (Exception exception) { base.Logger.LogError($"{ModName} retained the previous valid local player YAML: {exception.Message}"); return; }
         if (PlayerCartPreferenceSnapshot.TryReplace(PlayerPreferences, yaml, out PlayerCartPreferences preferences, out string error))
         {
             PlayerPreferences = preferences;

@@ -532,7 +532,10 @@ namespace TeleportCarts
             // A missing file is recreated from the template, so a deleted file returns to the
             // defaults.
             if (!File.Exists(_playerYamlPath)) File.WriteAllText(_playerYamlPath, DefaultPlayerYamlTemplate());
-            var yaml = File.ReadAllText(_playerYamlPath);
+            string yaml;
+            // A file still locked by its editor is logged and the current preferences stay.
+            try { yaml = File.ReadAllText(_playerYamlPath); }
+            catch (Exception readError) { Logger.LogError("TeleportCarts retained the previous valid local player YAML: " + readError.Message); return; }
             // `TryReplace` reports failure through `error` instead of throwing; on failure the
             // current preferences stay.
             if (PlayerCartPreferenceSnapshot.TryReplace(PlayerPreferences, yaml, out var parsed, out var error))

@@ -84,6 +84,7 @@ public class ZInput
         switch (keyCode)
         {
             case KeyCode.Return: return "enter";
+            case KeyCode.KeypadEnter: return "numpadEnter";
             case KeyCode.LeftControl: return "leftCtrl";
             case KeyCode.RightControl: return "rightCtrl";
         }

@@ -267,6 +267,16 @@ namespace TeleportCarts.Tests
             TargetPortal.Map.PickTarget(third);
             Arrive();
             Assert.True(Vector3.Distance(_cart.transform.position, third.transform.position) < 5f, $"cart at {_cart.transform.position}");
+
+            // A keypad Enter hotkey hides the game's button on that key, as Shift+C hides Sit.
+            Start(Diagnostics + "[Controls]\nTeleport Nearest Cart Hotkey = KeypadEnter\n");
+            ZInput.instance.AddButton("Chat", KeyCode.KeypadEnter);
+            _player.m_hovering = _portal.gameObject;
+            Input.PressKey(KeyCode.KeypadEnter);
+            EngineLoop.Tick();
+            Assert.True(_player.IsTeleporting());
+            Assert.False(ZInput.GetButtonDown("Chat"));
+            Input.ReleaseAll();
         }
 
         [Fact]

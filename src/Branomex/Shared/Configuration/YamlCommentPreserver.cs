@@ -88,9 +88,15 @@ namespace Branomex.Shared.Configuration
                 {
                     // Only the first key's leading lines are taken, and only if they contain a
                     // real comment, since blank-only trivia does not count; if the first source's
-                    // first key has none, the next source is tried.
+                    // first key has none, the next source is tried. An earlier source's comment
+                    // for that key wins, and then no header is taken.
                     if (source.FirstPath != null && source.Entries[source.FirstPath].TriviaHasComment)
                     {
+                        if (sources.TakeWhile(earlier => earlier != source).Any(earlier =>
+                            earlier.Entries.TryGetValue(source.FirstPath, out Entry entry) && entry.HasComment))
+                        {
+                            break;
+                        }
                         merged.AddRange(source.Entries[source.FirstPath].Trivia);
                         firstEmitted = source.FirstPath;
                         emitted.Add(firstEmitted);

@@ -442,6 +442,8 @@ namespace Branomex.Shared.ConfigurationUi
             _index++;
             if (_index < _candidates.Count)
             {
+                // The phase is set again because this can be reached from polling.
+                _phase = Phase.Preflight;
                 _nextActionAt = utcNow;
                 return;
             }

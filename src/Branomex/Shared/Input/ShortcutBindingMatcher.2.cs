@@ -126,6 +126,7 @@ namespace Branomex.Shared.Input
                 case "rightalt": return "rightalt";
                 case "return": return "enter";
                 case "keypadenter": return "enter";
+                case "numpadenter": return "enter";
                 case "alpha0": return "0";
                 case "alpha1": return "1";
                 case "alpha2": return "2";

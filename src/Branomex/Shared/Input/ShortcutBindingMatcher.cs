@@ -171,10 +171,11 @@ namespace Branomex.Shared.Input
                     return "leftalt";
                 case "rightalt":
                     return "rightalt";
-                // Both Enter keys fold to one name, and the AlphaN KeyCode names fold to bare
-                // digits.
+                // Both Enter keys, by KeyCode name or control name, fold to one name, and the
+                // AlphaN KeyCode names fold to bare digits.
                 case "return":
                 case "keypadenter":
+                case "numpadenter":
                     return "enter";
                 case "alpha0":
                     return "0";

@@ -31,12 +31,14 @@ namespace Branomex.Shared.YamlEditor
             {
                 YamlEditorRegistry.SaveAndClose();
                 GUI.enabled = true;
+                GUILayout.EndHorizontal();
                 return;
             }
             GUI.enabled = true;
             if (GUILayout.Button("Discard", GUILayout.Width(120)))
             {
                 YamlEditorRegistry.Close();
+                GUILayout.EndHorizontal();
                 return;
             }
             GUILayout.EndHorizontal();

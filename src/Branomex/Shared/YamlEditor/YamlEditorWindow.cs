@@ -480,6 +480,7 @@ namespace Branomex.Shared.YamlEditor
                 GUI.enabled = true;
                 if (!YamlEditorRegistry.IsOpen)
                 {
+                    GUILayout.EndHorizontal();
                     return;
                 }
             }
@@ -493,6 +494,7 @@ namespace Branomex.Shared.YamlEditor
                 // Closing discards the edited buffers; returning skips drawing the documents of a
                 // session that has ended.
                 YamlEditorRegistry.Close();
+                GUILayout.EndHorizontal();
                 return;
             }
 

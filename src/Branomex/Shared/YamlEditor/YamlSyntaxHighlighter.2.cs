@@ -153,7 +153,7 @@ namespace Branomex.Shared.YamlEditor
             for (var i = 0; i < line.Length; i++)
             {
                 var current = line[i];
-                if (current == '\'' && !doubleQuoted)
+                if (current == '\'' && !doubleQuoted && (singleQuoted || i == 0 || " \t[{,'".IndexOf(line[i - 1]) >= 0))
                 {
                     singleQuoted = !singleQuoted;
                     continue;

@@ -245,7 +245,9 @@ internal static class YamlSyntaxHighlighter
         for (var i = 0; i < line.Length; i++)
         {
             var ch = line[i];
-            if (ch == '\'' && !inDouble)
+            // A single quote opens a string only where a scalar or an escaped quote can start, so
+            // the apostrophe of "don't" opens none.
+            if (ch == '\'' && !inDouble && (inSingle || i == 0 || " \t[{,'".IndexOf(line[i - 1]) >= 0))
             {
                 inSingle = !inSingle;
             }
