@@ -202,6 +202,7 @@ namespace TeleportCarts
             CartTransport.SetTeleportOrigin(cart.transform.position);
             CartTransport.SetExplicitTargetCart(cart);
             portal.Teleport(player);
+            if (!player.IsTeleporting()) CartTransport.ClearTargetPortalHotkey(cart);
         }
 
         private static void ExecuteDungeon(Player player, Vagon cart, Teleport dungeon)

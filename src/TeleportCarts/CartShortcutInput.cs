@@ -360,6 +360,9 @@ namespace TeleportCarts
             CartTransport.SetExplicitTargetCart(cart);
             LogHotkeyOutcome(player, CartTransitionKind.Portal, "portal-invoked", cart);
             portal.Teleport(player);
+            // A portal that refuses the player never reaches TeleportTo, whose postfix would clear
+            // this state.
+            if (!player.IsTeleporting()) CartTransport.ClearTargetPortalHotkey(cart);
         }
 
         /// <summary>

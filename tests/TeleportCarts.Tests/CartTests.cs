@@ -238,6 +238,15 @@ namespace TeleportCarts.Tests
             Assert.Equal("There is no room to place the cart on the other side.", LastMessage);
             Object.Destroy(blocker.gameObject);
             Assert.False(_player.IsTeleporting());
+            // A portal that refuses the player's own ore leaves the cart out of the next trip.
+            _player.m_inventory.AddItem("CopperOre", teleportable: false);
+            Host.PressHotkey();
+            Assert.Equal("$msg_noteleport", LastMessage);
+            _player.m_inventory.RemoveAll();
+            UseDoor();
+            Arrive();
+            AssertNear(Source, _cart.transform.position);
+            _player.transform.position = Vector3.zero;
 
             // C alone is the game's Sit; with Shift it is the hotkey, and Sit reads as unpressed.
             Input.PressKey(KeyCode.C);
