@@ -247,6 +247,7 @@ namespace TeleportCarts.Tests
             Arrive();
             AssertNear(Source, _cart.transform.position);
             _player.transform.position = Vector3.zero;
+            _player.m_hovering = _portal.gameObject;
 
             // C alone is the game's Sit; with Shift it is the hotkey, and Sit reads as unpressed.
             Input.PressKey(KeyCode.C);
