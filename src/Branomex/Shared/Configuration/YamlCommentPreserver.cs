@@ -47,14 +47,14 @@ namespace Branomex.Shared.Configuration
                 // CRLF input.
                 bool trailingNewline = newYaml.Replace("\r\n", "\n")
                     .EndsWith("\n", StringComparison.Ordinal);
-                List<Line> result = Parse(Split(newYaml));
+                List<Line> newLines = Parse(Split(newYaml));
 
                 // Block scalar content, unparsed lines and quoted strings left open on
                 // their line cannot be tracked reliably, so the new YAML is returned
                 // unchanged.
-                bool blockScalar = result.Exists(l =>
+                bool hasUntrackableLine = newLines.Exists(l =>
                     l.Kind == Kind.Content || l.Kind == Kind.Other || HasOpenQuote(l.Text));
-                if (blockScalar)
+                if (hasUntrackableLine)
                 {
                     return newYaml;
                 }
@@ -104,7 +104,7 @@ namespace Branomex.Shared.Configuration
                     }
                 }
 
-                foreach (Line line in result)
+                foreach (Line line in newLines)
                 {
                     string text = line.Text;
                     // Only key and item lines with a path can receive comments. Comment, blank and
@@ -164,18 +164,18 @@ namespace Branomex.Shared.Configuration
 
                 // The saved document must hold the same data lines as the new YAML.
                 // Otherwise the merge is discarded and the new YAML returned unchanged.
-                if (!Strip(Parse(merged)).SequenceEqual(Strip(result)))
+                if (!Strip(Parse(merged)).SequenceEqual(Strip(newLines)))
                 {
                     return newYaml;
                 }
                 // Lines are rejoined with LF, and the trailing newline is added only if the new
                 // text ended with one.
-                string merged2 = string.Join("\n", merged);
+                string mergedText = string.Join("\n", merged);
                 if (trailingNewline)
                 {
-                    merged2 += "\n";
+                    mergedText += "\n";
                 }
-                return merged2;
+                return mergedText;
             }
             catch
             {

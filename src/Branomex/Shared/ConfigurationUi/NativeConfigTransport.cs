@@ -42,14 +42,14 @@ namespace Branomex.Shared.ConfigurationUi
         public string Exchange(string message)
         {
             UiConfigRequest r=ModuleConfigProtocolV1.ReadRequest(message);Tick();
-            UiConfigResponse Wait()=>Reply(r,"Pending");
+            UiConfigResponse PendingReply()=>Reply(r,"Pending");
             if(r.Scope=="Player"||(_net!=null&&_net.IsServer()))return ModuleConfigProtocolV1.WriteResponse(_handle(r,"local:"+_localSession,r.Scope=="Player"||(_net!=null&&_net.IsServer())));
             if(_server==null)return ModuleConfigProtocolV1.WriteResponse(Reply(r,"Denied","Connect to a server to inspect its settings."));
-            if(r.Operation=="Poll"&&_flights.TryGetValue(r.RequestId,out Flight polled)){if(polled.Response!=null)return ModuleConfigProtocolV1.WriteResponse(polled.Response);if(DateTime.UtcNow-polled.Time<TimeSpan.FromSeconds(2))return ModuleConfigProtocolV1.WriteResponse(Wait());}
-            if(r.Operation!="Poll"&&_flights.TryGetValue(r.RequestId,out Flight same)&&same.Operation==r.Operation)return ModuleConfigProtocolV1.WriteResponse(same.Fingerprint==message?same.Response??Wait():Reply(r,"Invalid","A request ID cannot be reused for another candidate."));
+            if(r.Operation=="Poll"&&_flights.TryGetValue(r.RequestId,out Flight polled)){if(polled.Response!=null)return ModuleConfigProtocolV1.WriteResponse(polled.Response);if(DateTime.UtcNow-polled.Time<TimeSpan.FromSeconds(2))return ModuleConfigProtocolV1.WriteResponse(PendingReply());}
+            if(r.Operation!="Poll"&&_flights.TryGetValue(r.RequestId,out Flight same)&&same.Operation==r.Operation)return ModuleConfigProtocolV1.WriteResponse(same.Fingerprint==message?same.Response??PendingReply():Reply(r,"Invalid","A request ID cannot be reused for another candidate."));
             if(!_flights.ContainsKey(r.RequestId)&&_flights.Count>=256)return ModuleConfigProtocolV1.WriteResponse(Reply(r,"Busy","Too many outstanding requests."));
             var flight=new Flight{Fingerprint=message,Operation=r.Operation,Token=Guid.NewGuid().ToString("N"),Time=DateTime.UtcNow};_flights[r.RequestId]=flight;
-            string wire=ModuleConfigProtocolV1.SerializePayload(new Packet{Token=flight.Token,Message=message});ModuleConfigProtocolV1.CheckMessageSize(wire);_server.Invoke(_requestName,wire);return ModuleConfigProtocolV1.WriteResponse(Wait());
+            string wire=ModuleConfigProtocolV1.SerializePayload(new Packet{Token=flight.Token,Message=message});ModuleConfigProtocolV1.CheckMessageSize(wire);_server.Invoke(_requestName,wire);return ModuleConfigProtocolV1.WriteResponse(PendingReply());
         }
         private void Receive(ZRpc rpc,string wire)
         {

@@ -93,9 +93,9 @@ namespace Branomex.Shared.Input
         {
             foreach (var controlPath in activeControlPaths)
             {
-                var normalized = (controlPath ?? string.Empty).Trim();
+                var trimmed = (controlPath ?? string.Empty).Trim();
                 // Blank entries are skipped, so an empty active list reports no foreign device.
-                if (normalized.Length != 0 && !IsKeyboardControlPath(normalized))
+                if (trimmed.Length != 0 && !IsKeyboardControlPath(trimmed))
                 {
                     return true;
                 }
@@ -119,13 +119,13 @@ namespace Branomex.Shared.Input
 
         internal static string NormalizeControlPath(string controlPath)
         {
-            var normalized = (controlPath ?? string.Empty).Trim();
-            if (normalized.Length == 0)
+            var trimmed = (controlPath ?? string.Empty).Trim();
+            if (trimmed.Length == 0)
             {
                 return string.Empty;
             }
 
-            var normalizedPath = normalized.Replace("\\", "/");
+            var normalizedPath = trimmed.Replace("\\", "/");
             var slashIndex = normalizedPath.LastIndexOf('/');
             // Backslashes were already turned into slashes. A trailing slash keeps the path whole,
             // so "<Keyboard>/" normalizes to "<keyboard>/", which equals no key name.

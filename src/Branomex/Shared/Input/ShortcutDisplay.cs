@@ -16,16 +16,16 @@ namespace Branomex.Shared.Input
             Func<string, string> displayName)
         {
             var modifierParts = new List<string>();
-            var mainParts = new List<string>();
+            var regularParts = new List<string>();
             foreach (var modifier in modifiers)
             {
-                (IsModifier(modifier) ? modifierParts : mainParts).Add(modifier);
+                (IsModifier(modifier) ? modifierParts : regularParts).Add(modifier);
             }
 
-            (IsModifier(mainKey) ? modifierParts : mainParts).Add(mainKey);
+            (IsModifier(mainKey) ? modifierParts : regularParts).Add(mainKey);
             // For example, modifiers A and LeftControl with main key LeftShift give LeftControl,
             // LeftShift, then A.
-            modifierParts.AddRange(mainParts);
+            modifierParts.AddRange(regularParts);
             return string.Join(
                 " + ",
                 modifierParts.ConvertAll(key => displayName(key)));

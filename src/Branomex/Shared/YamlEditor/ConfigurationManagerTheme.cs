@@ -120,24 +120,24 @@ namespace Branomex.Shared.YamlEditor
                 // The entry background doubles as a multiplier for the header, hover and panel
                 // colors; without it, white is used, which leaves them unchanged. Example: header
                 // (0.5, 0.5, 0.5, 1) times entry (0.8, 0.6, 0.4, 1) gives (0.4, 0.3, 0.2, 1).
-                Color buttonTexture = TryColor(themeConfig, profile.ButtonBackground,
+                Color entryTint = TryColor(themeConfig, profile.ButtonBackground,
                     out buttonBackground)
                     ? buttonBackground : Color.white;
 
                 Color headerBackground;
                 if (TryColor(themeConfig, profile.HeaderBackground, out headerBackground))
                 {
-                    palette.HeaderBackground = Multiply(headerBackground, buttonTexture);
+                    palette.HeaderBackground = Multiply(headerBackground, entryTint);
                 }
                 Color hover;
                 if (TryColor(themeConfig, profile.HeaderHover, out hover))
                 {
-                    palette.SectionHover = Multiply(hover, buttonTexture);
+                    palette.SectionHover = Multiply(hover, entryTint);
                 }
                 // Panels take the entry tint, else the header color.
                 palette.PanelBackground = TryColor(themeConfig, profile.ButtonBackground,
                     out buttonBackground)
-                    ? Multiply(buttonBackground, buttonTexture)
+                    ? Multiply(buttonBackground, entryTint)
                     : palette.HeaderBackground;
                 // With an entry color, the panel is that color multiplied by itself, so entry
                 // (0.5, 0.5, 0.5, 1) gives a (0.25, 0.25, 0.25, 1) panel. CodeOnPanel is set on

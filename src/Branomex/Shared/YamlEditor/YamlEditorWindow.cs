@@ -856,7 +856,7 @@ namespace Branomex.Shared.YamlEditor
             // The slider's float value is rounded and clamped: 57.6 becomes 58.
             int next = YamlEditorLayout.ClampOpacity(
                 Mathf.RoundToInt(GUI.HorizontalSlider(
-                    sliderRect, _opacity, 10f, 100f)));
+                    sliderRect, _opacity, YamlEditorLayout.MinOpacity, YamlEditorLayout.MaxOpacity)));
             // Without this early return, every event would write PlayerPrefs and refill textures.
             if (next == _opacity)
             {
@@ -1083,17 +1083,17 @@ namespace Branomex.Shared.YamlEditor
         {
             // Writes every pixel and uploads the result, so any style that holds this texture
             // shows the new colours without being rebuilt.
-            int size = texture.width;
+            int width = texture.width;
             int height = texture.height;
-            Color[] pixels = new Color[size * height];
+            Color[] pixels = new Color[width * height];
             for (int y = 0; y < height; y++)
             {
-                for (int x = 0; x < size; x++)
+                for (int x = 0; x < width; x++)
                 {
                     // Edge pixels form the outline: a 6x6 texture has 20 edge pixels and 16
                     // interior ones, and a 1x1 texture is always a plain fill.
-                    bool outline = x == 0 || y == 0 || x == size - 1 || y == height - 1;
-                    pixels[y * size + x] = border.HasValue && outline && size > 1 ? border.Value : color;
+                    bool outline = x == 0 || y == 0 || x == width - 1 || y == height - 1;
+                    pixels[y * width + x] = border.HasValue && outline && width > 1 ? border.Value : color;
                 }
             }
 
@@ -1271,7 +1271,7 @@ namespace Branomex.Shared.YamlEditor
             // The font size is read on every call, so a changed preference or screen height
             // rebuilds the styles.
             int fontSize = CurrentFontSize();
-            bool textures = _darkTexture == null || _windowTexture == null || _headerTexture == null ||
+            bool texturesMissing = _darkTexture == null || _windowTexture == null || _headerTexture == null ||
                             _panelTexture == null || _buttonNormalTexture == null || _buttonHoverTexture == null ||
                             _buttonActiveTexture == null || _primaryNormalTexture == null ||
                             _primaryHoverTexture == null || _primaryActiveTexture == null ||
@@ -1279,12 +1279,12 @@ namespace Branomex.Shared.YamlEditor
                             _arrowDownLeftTexture == null;
             // Fast path: nothing is rebuilt while the textures exist, the palette is unchanged and
             // the font size matches.
-            if (!textures && !_paletteChanged && _editStyle != null && _builtFontSize == fontSize)
+            if (!texturesMissing && !_paletteChanged && _editStyle != null && _builtFontSize == fontSize)
             {
                 return;
             }
 
-            if (textures || _paletteChanged)
+            if (texturesMissing || _paletteChanged)
             {
                 _paletteChanged = false;
                 // The old textures are released before new ones replace them.
@@ -1627,39 +1627,39 @@ namespace Branomex.Shared.YamlEditor
 
                     // Counts the line's leading spaces; a line made only of spaces up to its end
                     // copies no indentation.
-                    int leadingSpaces = start;
-                    if (leadingSpaces < buffer.Length && buffer[leadingSpaces] == ' ')
+                    int indentEnd = start;
+                    if (indentEnd < buffer.Length && buffer[indentEnd] == ' ')
                     {
                         while (true)
                         {
-                            if (leadingSpaces >= buffer.Length || buffer[leadingSpaces] == '\n')
+                            if (indentEnd >= buffer.Length || buffer[indentEnd] == '\n')
                             {
-                                leadingSpaces = start;
+                                indentEnd = start;
                                 break;
                             }
 
-                            if (buffer[leadingSpaces] != ' ')
+                            if (buffer[indentEnd] != ' ')
                             {
                                 break;
                             }
 
-                            leadingSpaces++;
+                            indentEnd++;
                         }
                     }
 
                     // With the caret inside the indentation, none is copied: in "    a", a caret
                     // after the first space gives start+4, which is past the caret, so zero spaces
                     // follow.
-                    if (leadingSpaces > editor.cursorIndex)
+                    if (indentEnd > editor.cursorIndex)
                     {
-                        leadingSpaces = start;
+                        indentEnd = start;
                     }
 
                     editor.Insert('\n');
 
                     // Copies the indentation: after "  key: v", pressing Enter inserts '\n'
                     // followed by 2 spaces.
-                    for (int i = leadingSpaces - start; i > 0; i--)
+                    for (int i = indentEnd - start; i > 0; i--)
                     {
                         editor.Insert(' ');
                     }

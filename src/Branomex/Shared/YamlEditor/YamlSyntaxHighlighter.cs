@@ -199,15 +199,15 @@ internal static class YamlSyntaxHighlighter
                 continue;
             }
 
-            var end2 = index;
+            var wordEnd = index;
             // The word runs up to the next delimiter and is classified by itself, so the items
             // inside a flow list each get their own colour.
-            while (end2 < value.Length && value[end2] != '[' && value[end2] != ']' && value[end2] != ',' && value[end2] != ' ' && value[end2] != '"' && value[end2] != '\'')
+            while (wordEnd < value.Length && value[wordEnd] != '[' && value[wordEnd] != ']' && value[wordEnd] != ',' && value[wordEnd] != ' ' && value[wordEnd] != '"' && value[wordEnd] != '\'')
             {
-                end2++;
+                wordEnd++;
             }
-            AppendColored(builder, value.Substring(index, end2 - index), ClassifyScalar(value.Substring(index, end2 - index), colors));
-            index = end2;
+            AppendColored(builder, value.Substring(index, wordEnd - index), ClassifyScalar(value.Substring(index, wordEnd - index), colors));
+            index = wordEnd;
         }
     }
 
