@@ -422,7 +422,7 @@ internal static class CartTransport
         // the TeleportWorld with a found target; otherwise it is the dungeon Teleport with a
         // target point.
         bool validInteraction = transitionKind == CartTransitionKind.Portal ? teleportWorld != null && ReferenceEquals(teleportWorld, hoverSource) && teleportWorld.TargetFound() : dungeon != null && ReferenceEquals(dungeon, hoverSource) && dungeon.m_targetPoint != null;
-        bool eligible = !((Character)player).IsDead() && validInteraction && policy.IsTransitionEnabled(transitionKind, TeleportCartsPlugin.BasementsInstalled) && Branomex.Shared.Input.ShortcutInputWorkGate.ShouldDiscoverTransport(true, true, true, policy.IsTransitionEnabled(transitionKind, TeleportCartsPlugin.BasementsInstalled), validInteraction, true) && !CartShortcutInput.IsUiBlocking();
+        bool eligible = !player.IsDead() && validInteraction && policy.IsTransitionEnabled(transitionKind, TeleportCartsPlugin.BasementsInstalled) && Branomex.Shared.Input.ShortcutInputWorkGate.ShouldDiscoverTransport(true, true, true, policy.IsTransitionEnabled(transitionKind, TeleportCartsPlugin.BasementsInstalled), validInteraction, true) && !CartShortcutInput.IsUiBlocking();
         if (!eligible) { HoverAvailability.Clear(); return baseText; }
         var key = new CartHoverContextKey(player, ZNet.instance, hoverSource, transitionKind, policy);
         // On a cache miss, the cart lookup runs and its result is stored under the current time,
@@ -651,10 +651,10 @@ internal static class CartTransport
             return CartPlacementResult.Failed(cart.transform.position);
         }
 
-        float applied = GetDetachedForwardOffset(cart, rotation, policy);
+        float forwardOffset = GetDetachedForwardOffset(cart, rotation, policy);
         // Example: facing +Z with a 3 m forward distance puts the pivot at the target plus (0, 0,
         // 3), before any height adjustment.
-        Vector3 pos = target + rotation * Vector3.forward * applied;
+        Vector3 pos = target + rotation * Vector3.forward * forwardOffset;
 
         // Height is chosen in this order: native target height, then a found floor, then a solid
         // height, then the raw terrain sample. Each is accepted only within 10 m of the probed y.
@@ -669,7 +669,7 @@ internal static class CartTransport
         }
         else if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(pos, out float solidHeight, out _, out _) && Mathf.Abs(solidHeight - pos.y) < DirectPortalSourceDistance)
         {
-            pos.y = solidHeight + 0.4f; // Cart pivots sit above the cart base; 0.4m safely lifts it off standard flat ground
+            pos.y = solidHeight + CartPlacementDecision.TerrainClearanceOffset; // Cart pivots sit above the cart base; 0.4m safely lifts it off standard flat ground
         }
         else if (ZoneSystem.instance != null)
         {
@@ -677,7 +677,7 @@ internal static class CartTransport
             float groundY = ZoneSystem.instance.GetSolidHeight(pos);
             if (Mathf.Abs(groundY - pos.y) < DirectPortalSourceDistance)
             {
-                pos.y = groundY + 0.4f;
+                pos.y = groundY + CartPlacementDecision.TerrainClearanceOffset;
             }
         }
 
@@ -753,7 +753,7 @@ internal static class CartTransport
 
         Vector3 arrival = player.transform.position;
         Quaternion rotation = player.transform.rotation * pose.LocalRotation;
-        Vector3 position = arrival + Vector3.up * 0.4f;
+        Vector3 position = arrival + Vector3.up * CartPlacementDecision.TerrainClearanceOffset;
         player.transform.position = arrival + player.transform.forward * playerPushDistance;
         cart.transform.SetPositionAndRotation(position, rotation);
         zdo.SetPosition(position);
@@ -1131,10 +1131,10 @@ internal static class CartTransport
         bool pullerReady = MountCartArrivalDecision.IsPullerReady(pullerLoaded, pullerValid,
             pullerHorizontalDistance, pullerTravel, journeyStandoff);
 
-        // The plan receives the 10 m constant, whether the cart is live, whether its record is
+        // The plan receives the 10 s wait limit, whether the cart is live, whether its record is
         // owned, whether it has been placed, and a limit of 3 rehitch failures.
-        MountCartArrivalAction action = MountCartArrivalDecision.Plan(pullerReady, waited, DirectPortalSourceDistance,
-            cart != null, zdo?.IsOwner() ?? false, _pendingCartPlaced, _pendingMountRehitchFailures, 3);
+        MountCartArrivalAction action = MountCartArrivalDecision.Plan(pullerReady, waited, MountCartArrivalDecision.MaximumWaitSeconds,
+            cart != null, zdo?.IsOwner() ?? false, _pendingCartPlaced, _pendingMountRehitchFailures, MountCartArrivalDecision.MaximumRehitchAttempts);
         switch (action)
         {
             case MountCartArrivalAction.Wait:
@@ -1245,8 +1245,8 @@ internal static class CartTransport
 
         if (!Physics.Raycast(pose + Vector3.up * MountCartFloorProbeHeight, Vector3.down, out RaycastHit hit,
             MountCartFloorProbeHeight + MountCartFloorProbeDepth, _mountCartFloorMask, QueryTriggerInteraction.Ignore))
-            return pose + Vector3.up * 0.4f;
-        return new Vector3(pose.x, hit.point.y + 0.4f, pose.z);
+            return pose + Vector3.up * CartPlacementDecision.TerrainClearanceOffset;
+        return new Vector3(pose.x, hit.point.y + CartPlacementDecision.TerrainClearanceOffset, pose.z);
     }
 
     /// <summary>
@@ -1325,11 +1325,11 @@ internal static class CartTransport
         // IsPlacementSafe, and the first successful Transport wins. Candidates use the Portal kind
         // so floors are sampled; only the final fallback uses the journey's kind.
         float[] lateralOffsets = { 0f, -25f, 25f, -50f, 50f, -80f, 80f };
-        foreach (float forwardOffset in new[] { 0f, 2f, 4f, 6f })
+        foreach (float forwardStep in new[] { 0f, 2f, 4f, 6f })
             foreach (float yawOffset in lateralOffsets)
             {
                 Quaternion rotation = Quaternion.AngleAxis(yawOffset, Vector3.up) * player.transform.rotation;
-                Vector3 arrival = player.transform.position + rotation * Vector3.forward * forwardOffset;
+                Vector3 arrival = player.transform.position + rotation * Vector3.forward * forwardStep;
                 if (!HasArrivalFloor(cart, arrival, rotation, policy)
                     || !IsPlacementSafe(cart, arrival, rotation, out _)) continue;
                 CartPlacementResult result = Transport(cart, arrival, rotation, policy, CartTransitionKind.Portal);
@@ -1433,8 +1433,8 @@ internal static class CartTransport
                 if (other == null) continue;
                 // The pending cart itself is skipped by record id, so its own instance never
                 // blocks its landing.
-                ZDOID? otherId = other.m_nview?.GetZDO()?.m_uid, pendingId = _pendingCartId;
-                if (otherId == pendingId) continue;
+                ZDOID? otherId = other.m_nview?.GetZDO()?.m_uid;
+                if (otherId == _pendingCartId) continue;
                 foreach (Collider collider in other.GetComponentsInChildren<Collider>())
                 {
                     if (collider == null || collider.isTrigger || !proposed.Intersects(collider.bounds)) continue;
@@ -1517,8 +1517,8 @@ internal static class CartTransport
     private static bool HasArrivalFloor(Vagon cart, Vector3 arrival, Quaternion rotation, EffectiveCartPolicy policy)
     {
         if (ZoneSystem.instance == null) return false;
-        float collision = TryGetProjectedColliderForwardExtent(cart, rotation * Vector3.forward, out float extent) ? extent : 0f;
-        float forward = CartPlacementDecision.DetachedForwardDistance(policy.ForwardOffset, collision);
+        float colliderExtent = TryGetProjectedColliderForwardExtent(cart, rotation * Vector3.forward, out float extent) ? extent : 0f;
+        float forward = CartPlacementDecision.DetachedForwardDistance(policy.ForwardOffset, colliderExtent);
         Vector3 checkPos = arrival + rotation * Vector3.forward * forward;
         return ZoneSystem.instance.FindFloor(checkPos, out float floorHeight)
             && Mathf.Abs(floorHeight - checkPos.y) < DirectPortalSourceDistance;
@@ -1580,7 +1580,7 @@ internal static class CartTransport
         // The player is pushed forward in the same way.
         Vector3 arrival = player.transform.position;
         Quaternion rotation = player.transform.rotation * pose.LocalRotation;
-        Vector3 position = arrival + Vector3.up * 0.4f;
+        Vector3 position = arrival + Vector3.up * CartPlacementDecision.TerrainClearanceOffset;
         player.transform.position = arrival + player.transform.forward * playerPushDistance;
         zdo.SetPosition(position);
         zdo.SetRotation(rotation);

@@ -59,7 +59,7 @@ internal static class CartTransportDiagnostics
 
     private static string SafeId(Player player)
     {
-        try { var id = player.GetZDOID(); return id.ToString(); }
+        try { return player.GetZDOID().ToString(); }
         catch { return "<unknown>"; }
     }
 

@@ -77,12 +77,12 @@ internal sealed class MountCartJointSettings
     private readonly float _projectionAngle;
     private readonly float _massScale;
     private readonly float _connectedMassScale;
-    private readonly ConfigurableJointMotion _x;
-    private readonly ConfigurableJointMotion _y;
-    private readonly ConfigurableJointMotion _z;
-    private readonly ConfigurableJointMotion _ax;
-    private readonly ConfigurableJointMotion _ay;
-    private readonly ConfigurableJointMotion _az;
+    private readonly ConfigurableJointMotion _xMotion;
+    private readonly ConfigurableJointMotion _yMotion;
+    private readonly ConfigurableJointMotion _zMotion;
+    private readonly ConfigurableJointMotion _angularXMotion;
+    private readonly ConfigurableJointMotion _angularYMotion;
+    private readonly ConfigurableJointMotion _angularZMotion;
     private readonly JointProjectionMode _projectionMode;
 
     public MountCartJointSettings(ConfigurableJoint j)
@@ -108,12 +108,12 @@ internal sealed class MountCartJointSettings
         _projectionAngle = j.projectionAngle;
         _massScale = j.massScale;
         _connectedMassScale = j.connectedMassScale;
-        _x = j.xMotion;
-        _y = j.yMotion;
-        _z = j.zMotion;
-        _ax = j.angularXMotion;
-        _ay = j.angularYMotion;
-        _az = j.angularZMotion;
+        _xMotion = j.xMotion;
+        _yMotion = j.yMotion;
+        _zMotion = j.zMotion;
+        _angularXMotion = j.angularXMotion;
+        _angularYMotion = j.angularYMotion;
+        _angularZMotion = j.angularZMotion;
     }
 
     /// <summary>
@@ -147,12 +147,12 @@ internal sealed class MountCartJointSettings
         j.connectedMassScale = _connectedMassScale;
         // Linear and angular motion modes are restored last, after the limits they depend on are
         // in place.
-        j.xMotion = _x;
-        j.yMotion = _y;
-        j.zMotion = _z;
-        j.angularXMotion = _ax;
-        j.angularYMotion = _ay;
-        j.angularZMotion = _az;
+        j.xMotion = _xMotion;
+        j.yMotion = _yMotion;
+        j.zMotion = _zMotion;
+        j.angularXMotion = _angularXMotion;
+        j.angularYMotion = _angularYMotion;
+        j.angularZMotion = _angularZMotion;
     }
 }
 

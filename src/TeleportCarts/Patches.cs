@@ -195,9 +195,6 @@ internal static class PlayerCartTeleportPatch
             return true;
         }
 
-        var cartToTransport = cart;
-        var cartTransition = transition;
-        var explicitCartForState = explicitCart;
         // Only an explicitly chosen cart gets its attached pose captured. That pose is handed to
         // the deferred transport in the postfix.
         CartAttachedPose? attachedPoseForState = explicitCart
@@ -207,9 +204,9 @@ internal static class PlayerCartTeleportPatch
         // chosen.
         __state = new TeleportCartState(
             true,
-            cartToTransport,
-            cartTransition,
-            explicitCartForState,
+            cart,
+            transition,
+            explicitCart,
             attachedPoseForState,
             mount);
         return true;
@@ -273,14 +270,13 @@ internal static class PlayerCartTeleportPatch
         if (wasAttached)
         {
             cart.Detach();
-            var attachedPose = __state.AttachedPose;
             var started = CartTransport.BeginPendingTransport(
                 cart,
                 wasAttached,
                 __state.Transition,
                 pos,
                 rot,
-                attachedPose,
+                __state.AttachedPose,
                 TeleportCartsPlugin.Policy);
             TeleportCartsPlugin.LogDiagnostic(CartTransportDiagnostics.Event(
                 __instance,

@@ -229,7 +229,6 @@ namespace TeleportCarts
             _uiCommitting = true; Config.SaveOnConfigSet = false;
             try
             {
-                var targetPath = path;
                 // New values are merged with the comments from the existing file, or from the
                 // default template when there is none.
                 var mergedYaml = YamlCommentPreserver.Merge(ModuleConfigProtocolV1.SerializePayload(parsed), new[] { ReadIfExists(path), scope == "Server" ? DefaultServerYamlTemplate() : DefaultPlayerYamlTemplate() });
@@ -245,7 +244,7 @@ namespace TeleportCarts
                 // Once rollback itself has failed, the sticky fault flag blocks all further saves
                 // and reloads.
                 Action<Exception> markFaulted = (error) => { _uiFaulted = true; Log.LogError("UI configuration rollback failed: " + error.Message); };
-                AtomicModuleCommit.Execute(targetPath, mergedYaml, cfgPath, applyMemory, write, publish, restore, markFaulted, scope == "Server" ? _uiObservedServer : _uiObservedPlayer, _uiObservedCfg);
+                AtomicModuleCommit.Execute(path, mergedYaml, cfgPath, applyMemory, write, publish, restore, markFaulted, scope == "Server" ? _uiObservedServer : _uiObservedPlayer, _uiObservedCfg);
                 // Re-observes the files just written, so the next candidate read does not treat
                 // them as outside edits.
                 try { ObserveUiFiles(false, scope); } catch { }
