@@ -544,9 +544,9 @@ internal static class TeleportWorldTriggerCartTransitionPatch
 {
     private static void Prefix(Collider colliderIn)
     {
-        var attachedPlayer = colliderIn.GetComponent<Player>();
-        if (attachedPlayer != null)
-            CartTransport.ObservePortalEntry(attachedPlayer);
+        var player = colliderIn.GetComponent<Player>();
+        if (player != null)
+            CartTransport.ObservePortalEntry(player);
     }
 }
 
