@@ -16,8 +16,8 @@ namespace Branomex.Shared.Input
                 return Array.Empty<string>();
             }
 
-            object action = GetMemberValue(GetMemberValue(buttonDef, "ButtonAction"), "controls");
-            if (!(action is System.Collections.IEnumerable controlsEnumerable))
+            object controls = GetMemberValue(GetMemberValue(buttonDef, "ButtonAction"), "controls");
+            if (!(controls is System.Collections.IEnumerable controlsEnumerable))
             {
                 return Array.Empty<string>();
             }
@@ -44,8 +44,8 @@ namespace Branomex.Shared.Input
                 return Array.Empty<string>();
             }
 
-            object activeControl = GetMemberValue(GetMemberValue(GetMemberValue(buttonDef, "ButtonAction"), "activeControl"), "path");
-            if (!(activeControl is string path) || string.IsNullOrWhiteSpace(path))
+            object activeControlPath = GetMemberValue(GetMemberValue(GetMemberValue(buttonDef, "ButtonAction"), "activeControl"), "path");
+            if (!(activeControlPath is string path) || string.IsNullOrWhiteSpace(path))
             {
                 return Array.Empty<string>();
             }
