@@ -54,14 +54,14 @@ namespace TeleportCarts
             bool held = Input.GetKey(shortcut.MainKey);
             bool released = Input.GetKeyUp(shortcut.MainKey);
             bool interaction = kind == ButtonQueryKind.Down && pressed;
-            bool needsRelease = Consumption.RequiresInspectionForFrame(frame);
+            bool inspectFrame = Consumption.RequiresInspectionForFrame(frame);
             bool consuming = Consumption.IsConsuming;
-            if (!interaction && !consuming && !needsRelease)
+            if (!interaction && !consuming && !inspectFrame)
                 return false;
 
             if (!ShortcutInputWorkGate.ShouldInspectBindings(
                     interaction && !consuming && CanStartShortcut(),
-                    interaction, consuming, needsRelease))
+                    interaction, consuming, inspectFrame))
                 return false;
 
             if (!pressed && !held && !released && consuming)
@@ -73,13 +73,13 @@ namespace TeleportCarts
                     return false;
             }
 
-            IReadOnlyList<string> activeControls =
+            IReadOnlyList<string> effectiveControls =
                 ZInputShortcutBindings.GetEffectiveControlPaths(GetButtonDef,
                     buttonName);
-            IReadOnlyList<string> consumedControls =
+            IReadOnlyList<string> activeControls =
                 ZInputShortcutBindings.GetActiveControlPaths(GetButtonDef, buttonName);
             bool bindingMatches = ShortcutBindingMatcher.MatchesKeyboardShortcut(
-                activeControls, consumedControls, shortcut.MainKey.ToString(),
+                effectiveControls, activeControls, shortcut.MainKey.ToString(),
                 pressed || held || released,
                 kind == ButtonQueryKind.Down ? ModifiersHeld(shortcut)
                     : NoModifiersRequired(), kind != ButtonQueryKind.Down);
@@ -144,8 +144,8 @@ namespace TeleportCarts
             if (!CartTransport.IsCurrentShortcutTarget(player, cart, portal,
                     null, CartTransitionKind.Portal))
                 return;
-            bool canCarryCargo = portal.m_allowAllItems;
-            if (!CartTransport.CartIsTeleportable(cart, canCarryCargo))
+            bool allowAllItems = portal.m_allowAllItems;
+            if (!CartTransport.CartIsTeleportable(cart, allowAllItems))
             {
                 ShowCenterMessage("$tcart_items_prevent");
                 TeleportCartsPlugin.LogDiagnostic(CartTransportDiagnostics.Event(
@@ -245,11 +245,11 @@ namespace TeleportCarts
 
             bool hoverAvailable = CartTransport.TryGetHotkeyTransition(
                 player, out CartTransitionKind hoverTransition);
-            bool transportEligibilityKnown = hoverAvailable &&
+            bool transitionEnabled = hoverAvailable &&
                 TeleportCartsPlugin.Policy.IsTransitionEnabled(
                     hoverTransition, TeleportCartsPlugin.BasementsInstalled);
             if (!ShortcutInputWorkGate.ShouldDiscoverTransport(true, true, true,
-                    transportEligibilityKnown, hoverAvailable, true) ||
+                    transitionEnabled, hoverAvailable, true) ||
                 IsUiBlocking()) return default(ShortcutContext);
 
             if (CartTransport.TryGetAttached(player, TeleportCartsPlugin.Policy,
@@ -381,10 +381,10 @@ namespace TeleportCarts
             foreach (TeleportWorldTrigger worldTrigger in
                      portal.GetComponentsInChildren<TeleportWorldTrigger>(true))
             {
-                Collider values = worldTrigger == null ? null :
+                Collider triggerCollider = worldTrigger == null ? null :
                     worldTrigger.GetComponent<Collider>();
-                if (worldTrigger == null || values == null || !values.enabled ||
-                    !values.isTrigger || !worldTrigger.gameObject.activeInHierarchy ||
+                if (worldTrigger == null || triggerCollider == null || !triggerCollider.enabled ||
+                    !triggerCollider.isTrigger || !worldTrigger.gameObject.activeInHierarchy ||
                     worldTrigger.transform.parent == null ||
                     worldTrigger.GetComponentInParent<TeleportWorld>() != portal)
                     continue;
@@ -448,16 +448,15 @@ namespace TeleportCarts
             object instance = null;
             if (instanceName != null)
             {
-                object value = type.GetProperty(instanceName,
+                instance = type.GetProperty(instanceName,
                     BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public |
                     BindingFlags.NonPublic)
                     ?.GetValue(null);
-                if (value == null)
-                    value = type.GetField(instanceName,
+                if (instance == null)
+                    instance = type.GetField(instanceName,
                         BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public |
                         BindingFlags.NonPublic)
                         ?.GetValue(null);
-                instance = value;
                 if (instance == null) return false;
             }
             MethodInfo method = type.GetMethod(memberName,

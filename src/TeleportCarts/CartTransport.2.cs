@@ -504,10 +504,10 @@ namespace TeleportCarts
 
         private static Bounds GetBoundsAtPose(Collider collider, Vector3 position, Quaternion rotation)
         {
-            Bounds localBounds = collider.bounds;
+            Bounds original = collider.bounds;
             rotation = rotation * Quaternion.Inverse(collider.transform.rotation);
-            Vector3 center = position + rotation * (localBounds.center - collider.transform.position);
-            Vector3 extents = localBounds.extents;
+            Vector3 center = position + rotation * (original.center - collider.transform.position);
+            Vector3 extents = original.extents;
             Vector3 xAxis = rotation * Vector3.right;
             Vector3 yAxis = rotation * Vector3.up;
             Vector3 zAxis = rotation * Vector3.forward;
@@ -536,10 +536,10 @@ namespace TeleportCarts
             }
 
             Vector3 ceilingOrigin = proposedFootprintPosition + Vector3.up * 0.2f;
-            int teleportMask = ZoneSystem.instance != null
+            int rayMask = ZoneSystem.instance != null
                 ? ZoneSystem.instance.m_blockRayMask | ZoneSystem.instance.m_solidRayMask
-                : -5;
-            if (Physics.Raycast(ceilingOrigin, Vector3.up, out RaycastHit hit, 20.0f, teleportMask,
+                : Physics.DefaultRaycastLayers;
+            if (Physics.Raycast(ceilingOrigin, Vector3.up, out RaycastHit hit, 20.0f, rayMask,
                     QueryTriggerInteraction.Ignore))
             {
                 availableHeight = hit.distance + 0.2f;
@@ -977,7 +977,7 @@ namespace TeleportCarts
                 : 0.0f;
             float forwardOffset = CartPlacementDecision.DetachedForwardDistance(policy.ForwardOffset, forwardColliderExtent);
             Vector3 footprint = arrival + rotation * Vector3.forward * forwardOffset;
-            return ZoneSystem.instance.FindFloor(footprint, out float foundation) && Mathf.Abs(foundation - footprint.y) < DirectPortalSourceDistance;
+            return ZoneSystem.instance.FindFloor(footprint, out float floorHeight) && Mathf.Abs(floorHeight - footprint.y) < DirectPortalSourceDistance;
         }
 
         private static void ClearPortalSource()

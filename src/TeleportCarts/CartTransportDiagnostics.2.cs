@@ -25,7 +25,7 @@ namespace TeleportCarts
         private static string SafePrefab(Vagon cart)
         { try { return cart.m_nview?.GetPrefabName() ?? "<unknown>"; } catch { return "<unknown>"; } }
         private static string SafeId(Player player)
-        { try { ZDOID id = player.GetZDOID(); return id.ToString(); } catch { return "<unknown>"; } }
+        { try { return player.GetZDOID().ToString(); } catch { return "<unknown>"; } }
         private static string SafeId(Vagon cart)
         { try { return cart.m_nview?.GetZDO()?.m_uid.ToString() ?? "<unknown>"; } catch { return "<unknown>"; } }
     }

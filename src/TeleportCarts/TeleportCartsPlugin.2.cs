@@ -163,7 +163,7 @@ public sealed class TeleportCartsPlugin : BaseUnityPlugin
     private object ParseUi(string scope, string yaml)
     {
         if (scope == "Server") { CartServerPolicy p = ModuleConfigProtocolV1.DeserializePayload<CartServerPolicy>(yaml); CartServerPolicyValidator.Validate(p); if (ConfigurationFields.HasNonFinite(p)) throw new ArgumentException("Numbers must be finite."); return p; }
-        PlayerCartPreferences q = ModuleConfigProtocolV1.DeserializePayload<PlayerCartPreferences>(yaml); PlayerCartPreferencesValidator.Validate(q); if (ConfigurationFields.HasNonFinite(q)) throw new ArgumentException("Numbers must be finite."); return q;
+        PlayerCartPreferences preferences = ModuleConfigProtocolV1.DeserializePayload<PlayerCartPreferences>(yaml); PlayerCartPreferencesValidator.Validate(preferences); if (ConfigurationFields.HasNonFinite(preferences)) throw new ArgumentException("Numbers must be finite."); return preferences;
     }
     private string ValidateUi(string scope, ModuleConfigurationCandidate candidate)
     {
